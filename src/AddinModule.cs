@@ -780,7 +780,7 @@ namespace Vellevio
                     if (property != null)
                     {
                         sb.AppendFormat("\n\t - '{0}' = '{1}'", property.Name, property.Value);
-                        Marshal.ReleaseComObject(property);
+                        if (Marshal.IsComObject(property)) Marshal.ReleaseComObject(property);
                         property = null;
                     }
 
@@ -795,7 +795,7 @@ namespace Vellevio
             {
                 if (properties != null)
                 {
-                    Marshal.ReleaseComObject(properties);
+                    if (Marshal.IsComObject(properties)) Marshal.ReleaseComObject(properties);
                 }
             }
 
@@ -896,7 +896,7 @@ namespace Vellevio
                                             safeExplorer.Item = itm.Application.ActiveExplorer();
                                             safeExplorer.ActiveInlineResponseDiscard();
                                             debugMsg += "\n - mail discarded";
-                                            Marshal.ReleaseComObject(safeExplorer);
+                                            if (Marshal.IsComObject(safeExplorer)) Marshal.ReleaseComObject(safeExplorer);
                                         }
                                         else
                                         {
@@ -972,7 +972,7 @@ namespace Vellevio
                                     {
                                         if (inspector != null)
                                         {
-                                            Marshal.ReleaseComObject(inspector);
+                                            if (Marshal.IsComObject(inspector)) Marshal.ReleaseComObject(inspector);
                                         }
                                     }
                                 }
@@ -1005,7 +1005,7 @@ namespace Vellevio
 
                     if (itm != null)
                     {
-                        Marshal.ReleaseComObject(itm);
+                        if (Marshal.IsComObject(itm)) Marshal.ReleaseComObject(itm);
                     }
                 }
             }
@@ -1276,7 +1276,7 @@ namespace Vellevio
                 {
                     if (m != null)
                     {
-                        Marshal.ReleaseComObject(m);
+                        if (Marshal.IsComObject(m)) Marshal.ReleaseComObject(m);
                     }
                 }
             }
@@ -1317,7 +1317,7 @@ namespace Vellevio
 
                     if (mailItem != null)
                     {
-                        Marshal.ReleaseComObject(mailItem);
+                        if (Marshal.IsComObject(mailItem)) Marshal.ReleaseComObject(mailItem);
                     }
                 }
             }
@@ -1437,7 +1437,7 @@ namespace Vellevio
 
                     if (newMailItem != null)
                     {
-                        Marshal.ReleaseComObject(newMailItem);
+                        if (Marshal.IsComObject(newMailItem)) Marshal.ReleaseComObject(newMailItem);
                     }
                 }
             }
@@ -1499,13 +1499,13 @@ namespace Vellevio
 
                                         if (selectedMailItem != null)
                                         {
-                                            Marshal.ReleaseComObject(selectedMailItem);
+                                            if (Marshal.IsComObject(selectedMailItem)) Marshal.ReleaseComObject(selectedMailItem);
                                         }
                                     }
                                 }
                             }
 
-                            Marshal.ReleaseComObject(sel);
+                            if (Marshal.IsComObject(sel)) Marshal.ReleaseComObject(sel);
                         }
                     }
                 }

@@ -234,12 +234,12 @@ namespace Vellevio
                 {
                     // Release order is child first, then the collection, so no COM reference
                     // outlives the call.
-                    Marshal.ReleaseComObject(prop);
+                    if (Marshal.IsComObject(prop)) Marshal.ReleaseComObject(prop);
                 }
 
                 if (userProperties != null)
                 {
-                    Marshal.ReleaseComObject(userProperties);
+                    if (Marshal.IsComObject(userProperties)) Marshal.ReleaseComObject(userProperties);
                 }
             }
         }
@@ -267,12 +267,12 @@ namespace Vellevio
             {
                 if (prop != null)
                 {
-                    Marshal.ReleaseComObject(prop);
+                    if (Marshal.IsComObject(prop)) Marshal.ReleaseComObject(prop);
                 }
 
                 if (userProperties != null)
                 {
-                    Marshal.ReleaseComObject(userProperties);
+                    if (Marshal.IsComObject(userProperties)) Marshal.ReleaseComObject(userProperties);
                 }
             }
         }
@@ -323,12 +323,12 @@ namespace Vellevio
             {
                 if (prop != null)
                 {
-                    Marshal.ReleaseComObject(prop);
+                    if (Marshal.IsComObject(prop)) Marshal.ReleaseComObject(prop);
                 }
 
                 if (userProperties != null)
                 {
-                    Marshal.ReleaseComObject(userProperties);
+                    if (Marshal.IsComObject(userProperties)) Marshal.ReleaseComObject(userProperties);
                 }
             }
 
@@ -366,12 +366,12 @@ namespace Vellevio
             {
                 if (prop != null)
                 {
-                    Marshal.ReleaseComObject(prop);
+                    if (Marshal.IsComObject(prop)) Marshal.ReleaseComObject(prop);
                 }
 
                 if (userProperties != null)
                 {
-                    Marshal.ReleaseComObject(userProperties);
+                    if (Marshal.IsComObject(userProperties)) Marshal.ReleaseComObject(userProperties);
                 }
             }
 
@@ -409,12 +409,12 @@ namespace Vellevio
             {
                 if (prop != null)
                 {
-                    Marshal.ReleaseComObject(prop);
+                    if (Marshal.IsComObject(prop)) Marshal.ReleaseComObject(prop);
                 }
 
                 if (userProperties != null)
                 {
-                    Marshal.ReleaseComObject(userProperties);
+                    if (Marshal.IsComObject(userProperties)) Marshal.ReleaseComObject(userProperties);
                 }
             }
 
@@ -447,12 +447,12 @@ namespace Vellevio
             {
                 if (prop != null)
                 {
-                    Marshal.ReleaseComObject(prop);
+                    if (Marshal.IsComObject(prop)) Marshal.ReleaseComObject(prop);
                 }
 
                 if (userProperties != null)
                 {
-                    Marshal.ReleaseComObject(userProperties);
+                    if (Marshal.IsComObject(userProperties)) Marshal.ReleaseComObject(userProperties);
                 }
             }
         }
@@ -478,12 +478,12 @@ namespace Vellevio
             {
                 if (prop != null)
                 {
-                    Marshal.ReleaseComObject(prop);
+                    if (Marshal.IsComObject(prop)) Marshal.ReleaseComObject(prop);
                 }
 
                 if (userProperties != null)
                 {
-                    Marshal.ReleaseComObject(userProperties);
+                    if (Marshal.IsComObject(userProperties)) Marshal.ReleaseComObject(userProperties);
                 }
             }
         }
@@ -520,12 +520,12 @@ namespace Vellevio
             {
                 if (prop != null)
                 {
-                    Marshal.ReleaseComObject(prop);
+                    if (Marshal.IsComObject(prop)) Marshal.ReleaseComObject(prop);
                 }
 
                 if (userProperties != null)
                 {
-                    Marshal.ReleaseComObject(userProperties);
+                    if (Marshal.IsComObject(userProperties)) Marshal.ReleaseComObject(userProperties);
                 }
             }
 

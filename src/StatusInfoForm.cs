@@ -268,7 +268,7 @@ namespace Vellevio
             {
                 // The COM reference is released here, so mailItem must not be used after the form
                 // closes.
-                Marshal.ReleaseComObject(mailItem);
+                if (Marshal.IsComObject(mailItem)) Marshal.ReleaseComObject(mailItem);
             }
         }
     }

@@ -110,12 +110,12 @@ namespace Vellevio
 
                                     // Release possible pending references
                                     if (folder != null)
-                                        System.Runtime.InteropServices.Marshal.ReleaseComObject(folder);
+                                        if (System.Runtime.InteropServices.Marshal.IsComObject(folder)) System.Runtime.InteropServices.Marshal.ReleaseComObject(folder);
                                     // These COM references are released here and not used again;
                                     // releasing them any earlier would break the EntryID check
                                     // above.
                                     if (selection != null)
-                                        System.Runtime.InteropServices.Marshal.ReleaseComObject(selection);
+                                        if (System.Runtime.InteropServices.Marshal.IsComObject(selection)) System.Runtime.InteropServices.Marshal.ReleaseComObject(selection);
                                 }
                             }
                             catch (System.Exception e)
@@ -175,7 +175,7 @@ namespace Vellevio
 
                     // Release possible pending references
                     if (myMail != null)
-                        System.Runtime.InteropServices.Marshal.ReleaseComObject(myMail);
+                        if (System.Runtime.InteropServices.Marshal.IsComObject(myMail)) System.Runtime.InteropServices.Marshal.ReleaseComObject(myMail);
                 }
                 else
                 {

@@ -11,7 +11,6 @@ using System.IO;
 using System.Web;
 using System.Windows.Forms;
 using Redemption;
-using Vellevio.Models;
 
 namespace Vellevio.Dalmetia
 {
@@ -264,9 +263,9 @@ namespace Vellevio.Dalmetia
                             {
                                 // The finally releases the COM objects on both the success and the
                                 // delete-failure path.
-                                if (destinationFolder != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(destinationFolder);
-                                if (sourceMail != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(sourceMail);
-                                if (destinationMail != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(destinationMail);
+                                if (destinationFolder != null && System.Runtime.InteropServices.Marshal.IsComObject(destinationFolder)) System.Runtime.InteropServices.Marshal.ReleaseComObject(destinationFolder);
+                                if (sourceMail != null && System.Runtime.InteropServices.Marshal.IsComObject(sourceMail)) System.Runtime.InteropServices.Marshal.ReleaseComObject(sourceMail);
+                                if (destinationMail != null && System.Runtime.InteropServices.Marshal.IsComObject(destinationMail)) System.Runtime.InteropServices.Marshal.ReleaseComObject(destinationMail);
                             }
 
                             return true;
@@ -359,9 +358,9 @@ namespace Vellevio.Dalmetia
                         }
                         finally
                         {
-                            if (rdoMail != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(rdoMail);
-                            if (destPerOut != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(destPerOut);
-                            if (myFolders != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(myFolders);
+                            if (rdoMail != null && System.Runtime.InteropServices.Marshal.IsComObject(rdoMail)) System.Runtime.InteropServices.Marshal.ReleaseComObject(rdoMail);
+                            if (destPerOut != null && System.Runtime.InteropServices.Marshal.IsComObject(destPerOut)) System.Runtime.InteropServices.Marshal.ReleaseComObject(destPerOut);
+                            if (myFolders != null && System.Runtime.InteropServices.Marshal.IsComObject(myFolders)) System.Runtime.InteropServices.Marshal.ReleaseComObject(myFolders);
                         }
                         // Success is reported even when setting properties or moving threw inside
                         // the inner try; that error is only logged as a warning.

@@ -247,7 +247,7 @@ namespace Vellevio.Dalmetia
                                 {
                                     // Each item is released every iteration so COM references to
                                     // Outlook items do not pile up across the loop.
-                                    if (outlookMail != null)
+                                    if (outlookMail != null && Marshal.IsComObject(outlookMail))
                                         Marshal.ReleaseComObject(outlookMail);
                                 }
                             }
@@ -256,9 +256,9 @@ namespace Vellevio.Dalmetia
 
                             // Released only on the logged-in path; other paths leave these
                             // references to the runtime.
-                            if (subfolder!=null)  Marshal.ReleaseComObject(subfolder);
-                            if (folders!=null)    Marshal.ReleaseComObject(folders);
-                            if (outboxFolder!=null) Marshal.ReleaseComObject(outboxFolder);
+                            if (subfolder!=null && Marshal.IsComObject(subfolder))  Marshal.ReleaseComObject(subfolder);
+                            if (folders!=null && Marshal.IsComObject(folders))    Marshal.ReleaseComObject(folders);
+                            if (outboxFolder!=null && Marshal.IsComObject(outboxFolder)) Marshal.ReleaseComObject(outboxFolder);
 
                         }
                         catch (Exception ex)

@@ -12,14 +12,11 @@ using Newtonsoft.Json.Linq;
 using Microsoft.Office.Interop.Outlook;
 using System.Collections.Concurrent;
 using System.Text.RegularExpressions;
-using Vellevio.OTP.Endpoints;
-using Vellevio.OTP.Models;
 using System.Security.Cryptography;
 using System.Net.Http;
 using System.Data;
 using System.Security.Cryptography.X509Certificates;
 using System.IdentityModel.Tokens.Jwt;
-using Vellevio.OTP;
 
 
 namespace Vellevio.Dalmetia {
@@ -129,7 +126,7 @@ namespace Vellevio.Dalmetia {
 
         public VellevioUser()
         {
-            this.UserSID = System.Security.Principal.WindowsIdentity.GetCurrent().User;
+            this.UserSID = CurrentUserSid();
             // Setting the flag through the property makes the ribbon show the login button before
             // any stored credentials are loaded.
             this.LoggedInToBackend = false;
@@ -142,10 +139,27 @@ namespace Vellevio.Dalmetia {
         /// </summary>
         public VellevioUser(String email, String password, String token)
         {
-            this.UserSID = System.Security.Principal.WindowsIdentity.GetCurrent().User;
+            this.UserSID = CurrentUserSid();
             this.Email = email;
             this.Password = password;
             this.Token = token;
+        }
+
+        /// <summary>
+        /// The account's SID, the key of the registry secrets. Mono has no WindowsIdentity.User;
+        /// there the token is the Unix uid, which has its own SID form.
+        /// </summary>
+        private static SecurityIdentifier CurrentUserSid()
+        {
+            WindowsIdentity identity = WindowsIdentity.GetCurrent();
+            try
+            {
+                return identity.User;
+            }
+            catch (NotImplementedException)
+            {
+                return new SecurityIdentifier("S-1-22-1-" + identity.Token);
+            }
         }
 
         public async Task KeepSessionAlive()
@@ -761,7 +775,7 @@ namespace Vellevio.Dalmetia {
                             {
                                 // The COM reference is released in every case, so the Outlook item
                                 // is not held by the add-in after the move.
-                                System.Runtime.InteropServices.Marshal.ReleaseComObject(mailItem);
+                                if (System.Runtime.InteropServices.Marshal.IsComObject(mailItem)) System.Runtime.InteropServices.Marshal.ReleaseComObject(mailItem);
                             }
                         }
                     }
