@@ -77,6 +77,7 @@ namespace Vellevio
             resources.ApplyResources(this, "$this");
             this.Controls.Add(this.flowPanel);
             this.Name = "VellevioComposeForm";
+            this.ADXBeforeFormShow += new AddinExpress.OL.ADXOlForm.BeforeFormShow_EventHandler(this.VellevioComposeForm_ADXBeforeFormShow);
             this.flowPanel.ResumeLayout(false);
             this.flowPanel.PerformLayout();
             this.ResumeLayout(false);

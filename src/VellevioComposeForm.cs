@@ -34,6 +34,17 @@ namespace Vellevio
             get { return (AddinModule)AddinModule; }
         }
 
+        /// <summary>
+        /// The region starts hidden; Init shows it for the mail being written.
+        /// </summary>
+        private void VellevioComposeForm_ADXBeforeFormShow()
+        {
+            if (mailItem == null)
+            {
+                ShowRegion(false);
+            }
+        }
+
         public void ActivateInspector(MailItem mail)
         {
             Init(mail);
