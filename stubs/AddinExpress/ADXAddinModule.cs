@@ -13,13 +13,7 @@ namespace AddinExpress.MSO
     public delegate void ADXEvents_EventHandler(object sender, EventArgs e);
     public delegate void ADXSendMessage_EventHandler(object sender, ADXSendMessageEventArgs e);
 
-    public class ADXSendMessageEventArgs : EventArgs
-    {
-        public ADXSendMessageEventArgs(int message, IntPtr wParam, IntPtr lParam) { Message = message; WParam = wParam; LParam = lParam; }
-        public int Message { get; }
-        public IntPtr WParam { get; }
-        public IntPtr LParam { get; }
-    }
+    public class ADXSendMessageEventArgs : EventArgs { }
 
     [Flags] public enum ADXOfficeHostApp { ohaOutlook = 0x10 }
 

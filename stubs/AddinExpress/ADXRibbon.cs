@@ -15,7 +15,6 @@ namespace AddinExpress.MSO
     {
         string Id { get; }
         object Context { get; }
-        string Tag { get; }
     }
 
     [Flags] public enum ADXRibbons { msrOutlookMailRead = 1, msrOutlookMailCompose = 2, msrOutlookExplorer = 4 }
@@ -24,7 +23,7 @@ namespace AddinExpress.MSO
     public abstract class ADXRibbonControl : Component
     {
         string caption;
-        bool visible = true, enabled = true;
+        bool visible = true;
 
         protected ADXRibbonControl(IContainer container) { container.Add(this); }
 
@@ -33,9 +32,8 @@ namespace AddinExpress.MSO
         public Color ImageTransparentColor { get; set; }
         public string Caption { get => caption; set => Set(ref caption, value); }
         public bool Visible { get => visible; set => Set(ref visible, value); }
-        public bool Enabled { get => enabled; set => Set(ref enabled, value); }
 
-        /// <summary>Host: raised (on the thread that made the change) when Caption, Visible, Enabled or Pressed changes.</summary>
+        /// <summary>Host: raised (on the thread that made the change) when Caption, Visible or Pressed changes.</summary>
         public event EventHandler Changed;
 
         protected void Set<T>(ref T field, T value)
@@ -74,7 +72,7 @@ namespace AddinExpress.MSO
 
         /// <summary>Host: the user clicked the button in the window whose explorer or inspector is context.</summary>
         public void PerformClick(object context) =>
-            ADXAddinModule.Call((Caption ?? Id) + " OnClick", () => OnClick?.Invoke(this, new RibbonControl(Id, context, null), false));
+            ADXAddinModule.Call((Caption ?? Id) + " OnClick", () => OnClick?.Invoke(this, new RibbonControl(Id, context), false));
     }
 
     public class ADXRibbonCheckBox : ADXRibbonControl
@@ -88,15 +86,14 @@ namespace AddinExpress.MSO
         public void PerformClick(object context, bool pressed)
         {
             Pressed = pressed;
-            ADXAddinModule.Call((Caption ?? Id) + " OnClick", () => OnClick?.Invoke(this, new RibbonControl(Id, context, null), pressed));
+            ADXAddinModule.Call((Caption ?? Id) + " OnClick", () => OnClick?.Invoke(this, new RibbonControl(Id, context), pressed));
         }
     }
 
     class RibbonControl : IRibbonControl
     {
-        public RibbonControl(string id, object context, string tag) { Id = id; Context = context; Tag = tag; }
+        public RibbonControl(string id, object context) { Id = id; Context = context; }
         public string Id { get; }
         public object Context { get; }
-        public string Tag { get; }
     }
 }

@@ -129,12 +129,12 @@ namespace OutlookStandIn
                     if (b.Size == ADXRibbonXControlSize.Large) { button.AutoSize = false; button.Size = new Size(72, 62); button.TextImageRelation = TextImageRelation.ImageAboveText; }
                     if (b.ImageList != null && b.Image >= 0 && b.Image < b.ImageList.Images.Count) button.Image = b.ImageList.Images[b.Image];
                     button.Click += (s, e) => b.PerformClick(OlWindow);
-                    Follow(b, () => { button.Text = b.Caption ?? ""; button.Tag = button.Visible = b.Visible; button.Enabled = b.Enabled; arrange(); });
+                    Follow(b, () => { button.Text = b.Caption ?? ""; button.Tag = button.Visible = b.Visible; arrange(); });
                     return button;
                 case ADXRibbonCheckBox k:
                     var check = new CheckBox { AutoSize = true, AutoCheck = false };
                     check.Click += (s, e) => k.PerformClick(OlWindow, !k.Pressed);
-                    Follow(k, () => { check.Text = k.Caption ?? ""; check.Tag = check.Visible = k.Visible; check.Enabled = k.Enabled; check.Checked = k.Pressed; arrange(); });
+                    Follow(k, () => { check.Text = k.Caption ?? ""; check.Tag = check.Visible = k.Visible; check.Checked = k.Pressed; arrange(); });
                     return check;
                 default:
                     var label = new Label { AutoSize = true, Padding = new Padding(0, 4, 0, 0) };
