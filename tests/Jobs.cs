@@ -21,6 +21,8 @@ namespace Vellevio.Tests
                 Assert.Equal(Res("UnsentMailsInOutboxTextPleaseLogon"), Dialogs.MessageBox());
                 o.CompleteSignIn(Alice, "alice-pw");
                 Assert.Equal("[DEV]Vellevio", o.Module.adxRibbonTab1.Caption);
+                Assert.Contains("Couldn't create Support HotKey", o.Module.ReadLog());
+                Assert.Contains("Couldn't create Update HotKey", o.Module.ReadLog());
                 Assert.False(o.Ribbon<ADXRibbonButton>("adxRibbonUpdateButton").Visible);
             }
         }

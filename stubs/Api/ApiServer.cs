@@ -147,6 +147,9 @@ namespace VellevioApiStandIn
             try
             {
                 c.Response.StatusCode = status;
+                // Mono's HttpListener drops an idle kept-alive connection after 15 s, just when the add-in's 15-s
+                // upload timer reuses it (a failed request); a connection per request avoids that race.
+                c.Response.KeepAlive = false;
                 if (status == 488) c.Response.StatusDescription = "Session Expired";
                 c.Response.ContentType = contentType;
                 c.Response.ContentLength64 = bytes.Length;
