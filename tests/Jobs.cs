@@ -165,7 +165,8 @@ namespace Vellevio.Tests
                 Assert.Equal(message.Token, Prop(sent, "VellevioToken"));
                 Assert.Equal(true, Prop(sent, "VellevioSent"));
                 Assert.Equal("Figures", sent.Subject);
-                Assert.Empty(Mails(Queue(o.App)));
+                // The copy in Sent Items is saved before the queued original is deleted.
+                Ui.Until(() => Mails(Queue(o.App)).Count == 0, "the queue emptied");
                 Assert.True(message.Sent);
                 Assert.Equal(Bob, message.Recipients.Single().Email);
                 Assert.Equal("1,2,3", System.Text.Encoding.UTF8.GetString(message.Parts.Single(p => p.Type == 2 && p.FileName == "figures.txt").Data));
