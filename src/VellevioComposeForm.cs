@@ -118,8 +118,13 @@ namespace Vellevio
             FindRecipientInfo(mail, false);
         }
 
+        /// <summary>
+        /// Without a mail being written the form stays out of its pane (Visible); with one, the hide
+        /// setting decides through RegionState.
+        /// </summary>
         private void ShowRegion(bool show)
         {
+            Visible = show;
             RegionState = show && !Module.User.HideEncryptedMail ? ADXRegionState.rsExpanded : ADXRegionState.rsHided;
         }
 

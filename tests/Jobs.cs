@@ -68,7 +68,8 @@ namespace Vellevio.Tests
         {
             using (var o = new Outlook())
             {
-                o.Compose(NewMail(o.App, Bob, "Draft"));
+                o.SignIn(Alice, "alice-pw");
+                var compose = o.Compose(NewMail(o.App, Bob, "Draft"));
                 var forms = Ui.Run(() => new[] { o.Module.adxOlFormsCollectionItem1, o.Module.adxOlFormsCollectionItem2 }
                     .SelectMany(i => Enumerable.Range(0, i.FormInstanceCount).Select(i.FormInstances)).ToList());
                 Assert.Equal(3, forms.Count);
@@ -78,6 +79,8 @@ namespace Vellevio.Tests
                 o.Check("adxRibbonHideCheckBox", false);
                 Assert.Equal("False", Reg("HideEncryptedMail")?.ToString());
                 Assert.All(forms, f => Assert.Equal(ADXRegionState.rsExpanded, f.RegionState));
+                // Only the mail being written shows its region; the Inbox shows neither an empty compose region nor a status pane.
+                Assert.Same(compose, Assert.Single(Ui.Run(() => forms.Where(f => f.Visible).ToList())));
             }
         }
 

@@ -32,7 +32,7 @@ namespace AddinExpress.OL
         public delegate void SelectionChange_EventHandler();
 
         ADXRegionState state = ADXRegionState.rsNormal;
-        bool placed;
+        bool placed, embedded = true;
 
         public ADXOlForm()
         {
@@ -49,24 +49,32 @@ namespace AddinExpress.OL
         public event AfterFormShow_EventHandler ADXAfterFormShow;
         public event SelectionChange_EventHandler ADXSelectionChange;
 
-        /// <summary>rsHided and rsMinimized hide the region in its window; rsNormal and rsExpanded show it.</summary>
+        /// <summary>How the region is drawn: rsHided and rsMinimized leave it out of sight, rsNormal and rsExpanded show it,
+        /// but only while the form is Visible (embedded in its pane). A state never shows a form its add-in made invisible.</summary>
         public ADXRegionState RegionState
         {
             get => state;
-            set { state = value; if (placed) ApplyRegionState(); }
+            set { state = value; if (placed) ApplyVisibility(); }
         }
 
-        void ApplyRegionState()
+        /// <summary>Set: false keeps the form out of its pane whatever its RegionState. Read: whether the form is seen.</summary>
+        public new bool Visible
         {
-            bool show = state == ADXRegionState.rsNormal || state == ADXRegionState.rsExpanded;
-            if (InvokeRequired) BeginInvoke((MethodInvoker)(() => Visible = show)); else Visible = show;
+            get => base.Visible;
+            set { embedded = value; if (placed) ApplyVisibility(); }
+        }
+
+        void ApplyVisibility()
+        {
+            bool show = embedded && (state == ADXRegionState.rsNormal || state == ADXRegionState.rsExpanded);
+            if (InvokeRequired) BeginInvoke((MethodInvoker)(() => base.Visible = show)); else base.Visible = show;
         }
 
         internal void ShowRegion(ADXOlFormsCollectionItem item)
         {
             ADXAddinModule.Call("PlaceRegion (host)", () => AddinModule.PlaceRegion?.Invoke(item, this));
             placed = true;
-            ApplyRegionState();
+            ApplyVisibility();
             ADXAddinModule.Call(GetType().Name + ".ADXBeforeFormShow", () => ADXBeforeFormShow?.Invoke());
             ADXAddinModule.Call(GetType().Name + ".ADXAfterFormShow", () => ADXAfterFormShow?.Invoke());
         }
