@@ -1,5 +1,5 @@
 // Stands in for Outlook's main (explorer) window: the add-in's ribbon tab, the folders, the mail list of the
-// current folder, the reading pane with the add-in's explorer regions, inline replies, New mail, Send/Receive, Options.
+// current folder, the reading pane, the add-in's explorer regions, inline replies, New mail, Send/Receive, Options.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -26,6 +26,8 @@ namespace OutlookStandIn
         readonly TextBox inlineTo = new TextBox { Dock = DockStyle.Fill }, inlineSubject = new TextBox { Dock = DockStyle.Fill };
         readonly TextBox inlineBody = new TextBox { Dock = DockStyle.Fill, Multiline = true, ScrollBars = ScrollBars.Vertical };
         readonly Timer poll = new Timer { Interval = 1000 };
+        readonly SplitContainer main = new SplitContainer { Dock = DockStyle.Fill, FixedPanel = FixedPanel.Panel1 };
+        int navigationWidth = 190;  // the folder column: as wide as the widest region placed in it
         string treeState = "", listState = "", selectedIds = "";
         bool filling, inlineBodyEdited, selectionPending;
 
@@ -68,7 +70,6 @@ namespace OutlookStandIn
             var right = new SplitContainer { Dock = DockStyle.Fill, Orientation = Orientation.Horizontal };
             right.Panel1.Controls.Add(list);
             right.Panel2.Controls.Add(reading);
-            var main = new SplitContainer { Dock = DockStyle.Fill, FixedPanel = FixedPanel.Panel1 };
             main.Panel1.Controls.Add(folders);
             main.Panel2.Controls.Add(right);
             Controls.Add(main);
@@ -80,13 +81,17 @@ namespace OutlookStandIn
             app.ExplorerInlineResponseClose += OnInlineResponseClose;
             FormClosed += (s, e) => { app.ExplorerInlineResponse -= OnInlineResponse; app.ExplorerInlineResponseClose -= OnInlineResponseClose; };
             poll.Tick += (s, e) => RefreshView();
-            Load += (s, e) => { main.SplitterDistance = 190; right.SplitterDistance = 200; RefreshView(); poll.Start(); };
+            Load += (s, e) => { main.SplitterDistance = navigationWidth; right.SplitterDistance = 200; RefreshView(); poll.Start(); };
             PlaceExistingRegions();
         }
 
-        // Compose region (top navigation pane) above the reading pane, status region (bottom) below it.
-        protected override void Embed(ADXOlFormsCollectionItem item, ADXOlForm form) =>
-            DockRegion(reading, form, item.ExplorerLayout == ADXOlExplorerLayout.BottomNavigationPane ? DockStyle.Bottom : DockStyle.Top, inline.Visible ? (Control)inline : readView);
+        // Compose region (top navigation pane) at the top of the folder column, status region (bottom) below the reading pane.
+        protected override void Embed(ADXOlFormsCollectionItem item, ADXOlForm form)
+        {
+            if (item.ExplorerLayout == ADXOlExplorerLayout.BottomNavigationPane) { DockRegion(reading, form, DockStyle.Bottom, inline.Visible ? (Control)inline : readView); return; }
+            navigationWidth = Math.Max(navigationWidth, form.Width);
+            DockRegion(main.Panel1, form, DockStyle.Top, folders);
+        }
 
         protected override void ActivateModel() => explorer.Activate();
 
@@ -104,6 +109,7 @@ namespace OutlookStandIn
             list.Items.Clear();
             filling = false;
             selectedIds = "";
+            ShowMail(null);
             explorer.SwitchFolder(folder);
             Text = folder.Name + " - Outlook stand-in";
             listState = "";
