@@ -551,6 +551,9 @@ namespace Vellevio
                 folderDeletedID = folderDeleted?.EntryID;
                 folderOutboxID = folderOutbox?.EntryID;
                 folderSentID = folderSent?.EntryID;
+
+                // Outlook raises no folder switch for the folder it opens with.
+                if (activeExplorer != null) AdxOutlookAppEvents1_ExplorerFolderSwitch(this, activeExplorer);
             }
         }
 
@@ -1185,8 +1188,8 @@ namespace Vellevio
                         loginForm.loginPanel.Visible = true;
                         loginForm.ActiveControl = loginForm.emailTextBox;
 
-                        // The second failing-session branch does not return. It falls through to
-                        // the final return, which reports success, just as an exception does.
+                        // The failing-session branch falls through to the final return, which
+                        // reports the failure, just as an exception does.
                         CurrentInstance.adxRibbonLoginCheckBox.Pressed = true;
                     }
                 }
@@ -1196,7 +1199,7 @@ namespace Vellevio
                 Log("LoginToBackend Exp: " + ex.Message);
             }
 
-            return new Response(true, (int)0, "User is already logged in");
+            return new Response(false, (int)1, "Could not login");
         }
 
         private void AdxRibbonSendAllMailsEncryptedCheckBox_OnClick(object sender, IRibbonControl control, bool pressed)

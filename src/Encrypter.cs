@@ -49,8 +49,7 @@ namespace Vellevio {
 		/// <returns>MD5 hash string for imput parameter</returns>
 		public static string CalculateMD5StringHash(this string str) {
 			using(var md5 = MD5.Create()) {
-				// The string is encoded as ASCII, so every non-ASCII character hashes as '?'.
-				return BitConverter.ToString(md5.ComputeHash(Encoding.ASCII.GetBytes(str))).Replace("-", "").ToLowerInvariant();
+				return BitConverter.ToString(md5.ComputeHash(Encoding.UTF8.GetBytes(str))).Replace("-", "").ToLowerInvariant();
 			}
 		}
 
@@ -74,6 +73,7 @@ namespace Vellevio {
 			// The AES key is the first 24 bytes of the SHA-256 of the key string, which makes a
 			// 192-bit key. Decrypt must derive it the same way.
 			Buffer.BlockCopy(sha256CryptoServiceProvider.ComputeHash(Encoding.UTF8.GetBytes(key)), 0, keyBytes, 0, 24);
+			sha256CryptoServiceProvider.Dispose();
 			using(var aes = Aes.Create()) {
 				if(aes == null) {
 					throw new ArgumentException("Parameter must not be null.", nameof(aes));
@@ -122,6 +122,7 @@ namespace Vellevio {
 			var sHA256CryptoServiceProvider = new SHA256CryptoServiceProvider();
 			var keyBytes = new byte[24];
 			Buffer.BlockCopy(sHA256CryptoServiceProvider.ComputeHash(Encoding.UTF8.GetBytes(key)), 0, keyBytes, 0, 24);
+			sHA256CryptoServiceProvider.Dispose();
 			using(var aes = Aes.Create()) {
 				if(aes == null) {
 					throw new ArgumentException("Parameter must not be null.", nameof(aes));

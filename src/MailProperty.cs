@@ -495,9 +495,7 @@ namespace Vellevio
             try
             {
                 userProperties = mail.UserProperties;
-                // The collection is fetched a second time for this null check. Only the first
-                // reference is released in finally.
-                if (mail.UserProperties != null)
+                if (userProperties != null)
                 {
                     prop = userProperties.Find(type.GetDescription(), System.Type.Missing);
                     if (prop != null)

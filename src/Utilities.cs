@@ -7,16 +7,16 @@ namespace Vellevio
         public static string GetWindowsVersion()
         {
             // Missing keys or values come back as "" or null from HKLM_GetString, so the checks
-            // below compare against "".
+            // below treat both as absent.
             string version = HKLM_GetString(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion", "ProductName");
             string release = HKLM_GetString(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion", "CSDVersion");
             string build = HKLM_GetString(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion", "ReleaseId");
 
-            if (version != "")
+            if (!string.IsNullOrEmpty(version))
             {
                 // Example: "Windows 10 Pro" with ReleaseId "1909" and no CSDVersion gives
                 // "Microsoft Windows 10 ProBuild 1909". No space is inserted before "Build".
-                return (version.StartsWith("Microsoft") ? "" : "Microsoft ") + version + (release != "" ? " " + release : "") + (build != "" ? "Build " + build : "");
+                return (version.StartsWith("Microsoft") ? "" : "Microsoft ") + version + (!string.IsNullOrEmpty(release) ? " " + release : "") + (!string.IsNullOrEmpty(build) ? "Build " + build : "");
             }
 
             return "Windows";
@@ -26,11 +26,13 @@ namespace Vellevio
         {
             try
             {
-                Microsoft.Win32.RegistryKey rk = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(path);
-                if (rk == null) return "";
-                // GetValue returns null when the value name is absent. A non-string value makes
-                // the cast throw, and the catch returns "".
-                return (string)rk.GetValue(key);
+                using (Microsoft.Win32.RegistryKey rk = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(path))
+                {
+                    if (rk == null) return "";
+                    // GetValue returns null when the value name is absent. A non-string value makes
+                    // the cast throw, and the catch returns "".
+                    return (string)rk.GetValue(key);
+                }
             }
             catch { return ""; }
         }
@@ -39,26 +41,29 @@ namespace Vellevio
         {
             try
             {
-                Microsoft.Win32.RegistryKey rk = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(path);
-                if (rk == null) return "";
-                return (string)rk.GetValue(key);
+                using (Microsoft.Win32.RegistryKey rk = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(path))
+                {
+                    if (rk == null) return "";
+                    return (string)rk.GetValue(key);
+                }
             }
             catch { return ""; }
         }
 
         public static void HKCU_SetRegistry(string path, string key, string value)
         {
-            Microsoft.Win32.RegistryKey pathKey = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(path);
-            // Creates a subkey with the same name as the value, in addition to setting the value
-            // itself.
-            pathKey.CreateSubKey(key);
-            pathKey.SetValue(key, value);
+            using (Microsoft.Win32.RegistryKey pathKey = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(path))
+            {
+                // Creates a subkey with the same name as the value, in addition to setting the value
+                // itself.
+                pathKey.CreateSubKey(key).Close();
+                pathKey.SetValue(key, value);
+            }
         }
 
         public static string UserAgent()
         {
-            // The plugin version fills both the client slot and the Outlook slot of the string.
-            return "VellevioOutlookClient/" + AddinModule.CurrentInstance.PluginVersion + "(" + Vellevio.Utilities.GetWindowsVersion() + "; Outlook Version " + AddinModule.CurrentInstance.PluginVersion + ")";
+            return "VellevioOutlookClient/" + AddinModule.CurrentInstance.PluginVersion + "(" + Vellevio.Utilities.GetWindowsVersion() + "; Outlook Version " + AddinModule.CurrentInstance.OutlookApp.Version + ")";
         }
     }
 }

@@ -24,9 +24,9 @@ namespace Vellevio
         {
             if (encryptMailStatusLabel.InvokeRequired)
             {
-                BackColor = color; // Must be done in main thread - otherwise an exception will occur
                 encryptMailStatusLabel.BeginInvoke((MethodInvoker)(() =>
                 {
+                    BackColor = color; // Must be done in main thread - otherwise an exception will occur
                     encryptMailStatusLabel.Text = text;
                 }));
             }
@@ -162,6 +162,7 @@ namespace Vellevio
                             StatusInfoForm infoForm = new StatusInfoForm(user, myMail, token);
                             await infoForm.ShowInfoAsync();
                             infoForm.ShowDialog();
+                            infoForm.Dispose();
                             MailProperty.GetVellevioStatus(myMail);
                         }
                     }

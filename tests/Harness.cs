@@ -268,11 +268,11 @@ namespace Vellevio.Tests
             }));
         }
 
-        public void Restart()
+        public void Restart(Action<ApplicationClass> before = null)
         {
             var account = ((_NameSpace)App.Session).Accounts[1].SmtpAddress;
             Settle(Close());
-            Start(account);
+            Start(account, before);
         }
 
         static void Settle(Task closing)

@@ -201,6 +201,15 @@ namespace Vellevio.Tests
                 var saved = Path.Combine(o.Dir, "terms.txt");
                 files.Single(a => a.FileName == "terms.txt").SaveAsFile(saved);
                 Assert.Equal("the terms", File.ReadAllText(saved));
+
+                // A notification that came while Outlook was closed is rebuilt when selected in the Inbox Outlook opens on.
+                Sender.Send(o.Api, Alice, "alice-pw", Bob, "Invoice", "<p>Invoice</p>", "notification");
+                o.Restart(app => app.SendAndReceive());
+                Ui.Until(() => o.Module.User.LoggedInToBackend, "signed in again");
+                var notice = Mails(Folder(o.App, OlDefaultFolders.olFolderInbox)).Single(m => m.Subject == "Invoice");
+                Ui.Run(() => o.Explorer.Select(notice));
+                Ui.Until(() => Mails(Folder(o.App, OlDefaultFolders.olFolderDeletedItems)).Any(m => m.Subject == "Invoice"), "the selected notification rebuilt");
+                Assert.Equal(true, Prop(Mails(Folder(o.App, OlDefaultFolders.olFolderInbox)).Single(m => m.Subject == "Invoice"), "VellevioMail"));
             }
         }
 
