@@ -32,7 +32,22 @@ namespace Vellevio.Tests
         {
             using (var o = new Outlook())
             {
-                o.SignIn(Alice, "alice-pw");
+                // With the API unreachable the sign-in says so and keeps what was entered.
+                o.Api.Stop();
+                o.Click("adxRibbonLoginButton");
+                var form = Dialogs.Wait<UserLoginForm>();
+                Dialogs.On(form, () =>
+                {
+                    form.emailTextBox.Text = Alice;
+                    form.passwordTextBox.Text = "alice-pw";
+                    Click(Field<Button>(form, "loginButton"));
+                });
+                Assert.Equal(Res("ErrorUserLogin") + " [API 1]", Dialogs.MessageBox());
+                Ui.Until(() => form.loginPanel.Visible && form.passwordTextBox.Text == "", "back on the sign-in panel");
+                Assert.Equal("alice-pw", o.Secret("data2"));
+
+                o.Api.Start();
+                o.CompleteSignIn(Alice, "alice-pw");
                 Assert.Equal("User: " + Alice, o.Module.adxRibbonLabelUser.Caption);
                 Assert.True(o.Module.adxRibbonLabelUser.Visible);
                 Assert.Equal(Alice, o.Secret("data1"));
@@ -174,6 +189,27 @@ namespace Vellevio.Tests
                 Assert.Equal(Bob, message.Recipients.Single().Email);
                 Assert.Equal("1,2,3", System.Text.Encoding.UTF8.GetString(message.Parts.Single(p => p.Type == 2 && p.FileName == "figures.txt").Data));
                 Assert.Contains("Figures", System.Text.Encoding.UTF8.GetString(message.Parts.Single(p => p.Type == 1).Data));
+
+                // An upload slower than the poll interval: no tick starts a second run while the first still uploads.
+                var sync = typeof(VellevioApiStandIn.ApiServer).GetField("sync", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(o.Api);
+                System.Threading.Monitor.Enter(sync);
+                try
+                {
+                    Ui.Run(() => o.Module.backgroundWorker.timer.Interval = 200);
+                    foreach (var subject in new[] { "Slow 1", "Slow 2" })
+                    {
+                        var slow = NewMail(o.App, Bob, subject);
+                        o.Compose(slow);
+                        Ui.Run(() => slow.Send());
+                    }
+                    int Taken() => Mails(Queue(o.App)).Count(m => Prop(m, "VellevioQueued") as bool? == false);
+                    Ui.Until(() => Taken() == 1, "the first upload under way");
+                    System.Threading.Thread.Sleep(2000);
+                    Assert.Equal(1, Ui.Run(Taken));
+                }
+                finally { System.Threading.Monitor.Exit(sync); }
+                Ui.Until(() => Mails(Folder(o.App, OlDefaultFolders.olFolderSentMail)).Count == 3, "both in Sent Items", 40000);
+                Assert.Equal(new[] { "Figures", "Slow 1", "Slow 2" }, o.Api.Messages.Select(m => m.Subject));
             }
         }
 
@@ -182,13 +218,19 @@ namespace Vellevio.Tests
         {
             using (var o = new Outlook(Bob))
             {
+                var cut = Sender.Send(o.Api, Alice, "alice-pw", Bob, "Cut", "<p>Cut</p>", "cert");
+                o.SignIn(Bob, "bob-pw");
+                // A notification whose key was cut short: nothing can be fetched, so it stays in the Inbox.
+                var damaged = Ui.Run(() => Receive(o.App, o.Drop, Bob, "X-Vellevio-Notification: " + cut.Id + "/" + cut.Recipients[0].MessageToken + "/" + cut.Recipients[0].Key.Substring(0, 8) + "\r\n"));
                 Sender.Send(o.Api, Alice, "alice-pw", Bob, "Contract", "<p>Dear Bob</p><img src=\"logo.png\">", "notification",
                     ("terms.txt", "the terms", ""), ("logo.png", "PNG", ""));
-                o.SignIn(Bob, "bob-pw");
                 Ui.Run(() => o.App.SendAndReceive());
                 var deleted = Ui.Until(() => Mails(Folder(o.App, OlDefaultFolders.olFolderDeletedItems)).SingleOrDefault(), "the notification in Deleted Items");
                 Assert.Equal("Contract", deleted.Subject);
-                var mail = Mails(Folder(o.App, OlDefaultFolders.olFolderInbox)).Single();
+                var inbox = Mails(Folder(o.App, OlDefaultFolders.olFolderInbox));
+                Assert.Equal(2, inbox.Count);
+                Assert.Contains(inbox, m => m.EntryID == damaged.EntryID);
+                var mail = inbox.Single(m => m.Subject == "Contract");
                 Assert.Equal("Contract", mail.Subject);
                 Assert.Equal(Alice, mail.SenderEmailAddress);
                 Assert.Equal("Alice Alpha", mail.SenderName);

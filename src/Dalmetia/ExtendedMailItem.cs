@@ -355,6 +355,7 @@ namespace Vellevio.Dalmetia
                         catch (Exception e)
                         {
                             EventLogger.Warning("ExtendedMailItem: Could not move Mail to Queue EX=" + e.Message);
+                            throw;
                         }
                         finally
                         {
@@ -362,8 +363,8 @@ namespace Vellevio.Dalmetia
                             if (destPerOut != null && System.Runtime.InteropServices.Marshal.IsComObject(destPerOut)) System.Runtime.InteropServices.Marshal.ReleaseComObject(destPerOut);
                             if (myFolders != null && System.Runtime.InteropServices.Marshal.IsComObject(myFolders)) System.Runtime.InteropServices.Marshal.ReleaseComObject(myFolders);
                         }
-                        // Success is reported even when setting properties or moving threw inside
-                        // the inner try; that error is only logged as a warning.
+                        // An error setting properties or moving goes on to the outer catch, which
+                        // tells the user and reports the failure.
                         return new Response(true, 0, "Mail was moved to Outbox");
                     }
                     return new Response(false, 0, "Mail could not be moved to Outbox");
@@ -639,84 +640,107 @@ namespace Vellevio.Dalmetia
 
                 foreach (Outlook.Recipient recip in allRecipients)
                 {
-                    // Each recipient is resolved by its address entry type; the recipient's To, CC
-                    // or BCC type is copied onto every result, including list members.
-                    switch (recip.AddressEntry.AddressEntryUserType)
+                    try
                     {
-                        case Outlook.OlAddressEntryUserType.olExchangeUserAddressEntry:
-                        case Outlook.OlAddressEntryUserType.olExchangeAgentAddressEntry:
-                        case Outlook.OlAddressEntryUserType.olExchangeRemoteUserAddressEntry:
-                        case Outlook.OlAddressEntryUserType.olOutlookContactAddressEntry:
-                        case Outlook.OlAddressEntryUserType.olLdapAddressEntry:
-                        case Outlook.OlAddressEntryUserType.olSmtpAddressEntry:
-                            VellevioMailRecipient recipientById = GetSMTPForSingleEntry(recip);
-                            if (recipientById != null)
-                            {
-                                recipientById.Type = recip.Type;
-                                recipientsList.Add(recipientById);
-                            }
-                            else
-                            {
+                        // Each recipient is resolved by its address entry type; the recipient's To, CC
+                        // or BCC type is copied onto every result, including list members.
+                        switch (recip.AddressEntry.AddressEntryUserType)
+                        {
+                            case Outlook.OlAddressEntryUserType.olExchangeUserAddressEntry:
+                            case Outlook.OlAddressEntryUserType.olExchangeAgentAddressEntry:
+                            case Outlook.OlAddressEntryUserType.olExchangeRemoteUserAddressEntry:
+                            case Outlook.OlAddressEntryUserType.olOutlookContactAddressEntry:
+                            case Outlook.OlAddressEntryUserType.olLdapAddressEntry:
+                            case Outlook.OlAddressEntryUserType.olSmtpAddressEntry:
+                                VellevioMailRecipient recipientById = GetSMTPForSingleEntry(recip);
+                                if (recipientById != null)
+                                {
+                                    recipientById.Type = recip.Type;
+                                    recipientsList.Add(recipientById);
+                                }
+                                else
+                                {
+                                    try
+                                    {
+                                        MessageBox.Show(Vellevio.Properties.Resources.ErrorRecipientTypeUnknown + " [2]: " + recip.Address + ", Type: " + recip.AddressEntry.AddressEntryUserType, "Vellevio");
+                                    }
+                                    catch
+                                    {
+                                        //Error retreiving recipient. skip falsy recipient
+                                    }
+                                }
+                                break;
+                            case Outlook.OlAddressEntryUserType.olExchangeDistributionListAddressEntry:
+                            case Outlook.OlAddressEntryUserType.olOutlookDistributionListAddressEntry:
+                                // Distribution lists are expanded one level only; nested lists show a
+                                // message and add no addresses.
+                                foreach (Outlook.AddressEntry member in recip.AddressEntry.Members)
+                                {
+                                    try
+                                    {
+                                        if (member.AddressEntryUserType == Outlook.OlAddressEntryUserType.olExchangeUserAddressEntry ||
+                                            member.AddressEntryUserType == Outlook.OlAddressEntryUserType.olExchangeRemoteUserAddressEntry)
+                                        {
+                                            Outlook.ExchangeUser currentExchangeUser = member.GetExchangeUser();
+                                            // Exchange users are added by primary SMTP address, not by the
+                                            // address shown in the recipient field.
+                                            recipientsList.Add(new VellevioMailRecipient(currentExchangeUser.PrimarySmtpAddress, currentExchangeUser.Name, recip.Type));
+                                        }
+                                        else if (member.AddressEntryUserType == Outlook.OlAddressEntryUserType.olOutlookContactAddressEntry)
+                                        {
+                                            VellevioMailRecipient encryptedMailRecipient = ExtendedAddressEntry.GetEncryptedMailRecipient(member);
+                                            encryptedMailRecipient.Type = recip.Type;
+                                            recipientsList.Add(encryptedMailRecipient);
+                                        }
+                                        else if (member.AddressEntryUserType == Outlook.OlAddressEntryUserType.olOutlookDistributionListAddressEntry)
+                                        {
+                                            try
+                                            {
+                                                MessageBox.Show(Vellevio.Properties.Resources.ErrorDistributionList + " [1]: " + member.Name + " - " + member.Address, "Vellevio");
+                                            }
+                                            catch { ; };
+                                        }
+                                        else if (member.AddressEntryUserType == Outlook.OlAddressEntryUserType.olExchangeDistributionListAddressEntry)
+                                        {
+                                            Outlook.ExchangeDistributionList distList = member.GetExchangeDistributionList();
+                                            try
+                                            {
+                                                MessageBox.Show(Vellevio.Properties.Resources.ErrorDistributionList + " [2]: " + distList.Name + " - " + distList.PrimarySmtpAddress, "Vellevio");
+                                            }
+                                            catch { ; };
+                                        }
+                                    }
+                                    catch (Exception)
+                                    {
+                                        // A member whose lookup throws is reported and skipped; the
+                                        // rest of the list is still expanded.
+                                        try
+                                        {
+                                            MessageBox.Show(Vellevio.Properties.Resources.ErrorDistributionList + " [3]: " + recip.Address, "Vellevio");
+                                        }
+                                        catch { ; };
+                                    }
+                                }
+                                break;
+                            case Outlook.OlAddressEntryUserType.olOtherAddressEntry:
+                            default:
                                 try
                                 {
-                                    MessageBox.Show(Vellevio.Properties.Resources.ErrorRecipientTypeUnknown + " [2]: " + recip.Address + ", Type: " + recip.AddressEntry.AddressEntryUserType, "Vellevio");
+                                    MessageBox.Show(Vellevio.Properties.Resources.ErrorRecipientTypeUnknown + " [1]: " + recip.Address + ", Type: " + recip.AddressEntry.AddressEntryUserType, "Vellevio");
                                 }
-                                catch
-                                {
-                                    //Error retreiving recipient. skip falsy recipient
-                                }
-                            }
-                            break;
-                        case Outlook.OlAddressEntryUserType.olExchangeDistributionListAddressEntry:
-                        case Outlook.OlAddressEntryUserType.olOutlookDistributionListAddressEntry:
-                            // Distribution lists are expanded one level only; nested lists show a
-                            // message and add no addresses.
-                            foreach (Outlook.AddressEntry member in recip.AddressEntry.Members)
-                            {
-                                if (member.AddressEntryUserType == Outlook.OlAddressEntryUserType.olExchangeUserAddressEntry ||
-                                    member.AddressEntryUserType == Outlook.OlAddressEntryUserType.olExchangeRemoteUserAddressEntry)
-                                {
-                                    Outlook.ExchangeUser currentExchangeUser = member.GetExchangeUser();
-                                    // Exchange users are added by primary SMTP address, not by the
-                                    // address shown in the recipient field.
-                                    recipientsList.Add(new VellevioMailRecipient(currentExchangeUser.PrimarySmtpAddress, currentExchangeUser.Name, recip.Type));
-                                }
-                                else if (member.AddressEntryUserType == Outlook.OlAddressEntryUserType.olOutlookContactAddressEntry)
-                                {
-                                    VellevioMailRecipient encryptedMailRecipient = ExtendedAddressEntry.GetEncryptedMailRecipient(member);
-                                    encryptedMailRecipient.Type = recip.Type;
-                                    recipientsList.Add(encryptedMailRecipient);
-                                }
-                                else if (member.AddressEntryUserType == Outlook.OlAddressEntryUserType.olOutlookDistributionListAddressEntry)
-                                {
-                                    try
-                                    {
-                                        MessageBox.Show(Vellevio.Properties.Resources.ErrorDistributionList + " [1]: " + member.Name + " - " + member.Address, "Vellevio");
-                                    }
-                                    catch { ; };
-                                }
-                                else if (member.AddressEntryUserType == Outlook.OlAddressEntryUserType.olExchangeDistributionListAddressEntry)
-                                {
-                                    Outlook.ExchangeDistributionList distList = member.GetExchangeDistributionList();
-                                    try
-                                    {
-                                        MessageBox.Show(Vellevio.Properties.Resources.ErrorDistributionList + " [2]: " + distList.Name + " - " + distList.PrimarySmtpAddress, "Vellevio");
-                                        // An Exchange list nested inside a list stops the
-                                        // expansion of the outer list at that member.
-                                        break;
-                                    }
-                                    catch { break; }
-                                }
-                            }
-                            break;
-                        case Outlook.OlAddressEntryUserType.olOtherAddressEntry:
-                        default:
-                            try
-                            {
-                                MessageBox.Show(Vellevio.Properties.Resources.ErrorRecipientTypeUnknown + " [1]: " + recip.Address + ", Type: " + recip.AddressEntry.AddressEntryUserType, "Vellevio");
-                            }
-                            catch { ; };
-                            break;
+                                catch { ; };
+                                break;
+                        }
+                    }
+                    catch (Exception)
+                    {
+                        // A recipient whose lookup throws is reported and skipped like one of an
+                        // unknown type; the other recipients are still added.
+                        try
+                        {
+                            MessageBox.Show(Vellevio.Properties.Resources.ErrorRecipientTypeUnknown + " [3]: " + recip.Address, "Vellevio");
+                        }
+                        catch { ; };
                     }
                 }
             }
@@ -733,8 +757,8 @@ namespace Vellevio.Dalmetia
                 // HACK: catching arbitrary exceptions to prevent weird issues with Outlook.
             }
 
-            // Any exception ends the loop and returns the recipients collected so far, possibly an
-            // empty list.
+            // An exception outside a single recipient ends the loop and returns the recipients
+            // collected so far, possibly an empty list.
             return recipientsList;
         }
 

@@ -55,6 +55,7 @@ namespace Vellevio.Dalmetia
                     bool value;
                     if (bool.TryParse(System.Convert.ToString(key.GetValue("GlobalSetting")), out value))
                         GlobalSetting  = value;
+                    key.Close();
                 }    
             }
             catch

@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Timers;
 using System.Windows.Forms;
@@ -13,7 +14,7 @@ namespace Vellevio.Dalmetia
 {
     /// <summary>
     /// Polls the outgoing subfolder on a timer and uploads queued mails through a BackgroundWorker;
-    /// only one run happens at a time because the timer skips ticks while the worker is busy.
+    /// only one run happens at a time because the timer skips ticks while a run is active.
     /// </summary>
     public class VellevioBackgroundWorker
     {
@@ -59,8 +60,8 @@ namespace Vellevio.Dalmetia
             try
             {
                 // Skips the tick while a previous run is still active, so ticks never queue up
-                // runs.
-                if (!Worker.IsBusy)
+                // runs. Running covers the part of a run after its first await.
+                if (!Worker.IsBusy && !Running)
                 {
                     if (AddinModule.CurrentInstance != null)
                     {
@@ -87,8 +88,7 @@ namespace Vellevio.Dalmetia
 
         /// <summary>
         /// async void means DoWork returns at the first await, so the BackgroundWorker counts the
-        /// run as finished while uploads continue; IsBusy can then go false mid-run and a later
-        /// tick may start an overlapping pass.
+        /// run as finished while uploads continue; Running stays true until the run ends.
         /// </summary>
         private async void Worker_DoWork(object sender, DoWorkEventArgs e)
         {
@@ -145,7 +145,7 @@ namespace Vellevio.Dalmetia
                         try
                         {
                             WorkerStatus += "\n - Handling each mail";
-                            foreach (var item in subfolder.Items.Restrict("[Unread]=true"))
+                            foreach (var item in subfolder.Items.Restrict("[Unread]=true").Cast<object>().ToList())
                             {
                                 var outlookMail = item as MailItem;
                                 try
@@ -163,7 +163,8 @@ namespace Vellevio.Dalmetia
 
                                             // The Queued flag is cleared and saved before
                                             // uploading, so a mail whose upload throws is not
-                                            // picked up again as queued on later runs.
+                                            // picked up again as queued on later runs; it goes to
+                                            // the failed folder like a failed upload.
                                             MailProperty.SetUserProperty(outlookMail, MailPropertyType.Queued, false);
 
                                             try
@@ -178,7 +179,16 @@ namespace Vellevio.Dalmetia
                                             WorkerStatus += "\n - Uploading mail to backend";
                                             // Mail is built from the item before the flag changes
                                             // above, so it reflects the mail as it was queued.
-                                            var res      = await ExtendedMailItem.UploadMailAsync(outlookMail, mail);
+                                            Response res;
+                                            try
+                                            {
+                                                res = await ExtendedMailItem.UploadMailAsync(outlookMail, mail);
+                                            }
+                                            catch (Exception ex)
+                                            {
+                                                EventLogger.Error(ex.Message + ", " + ex.StackTrace);
+                                                res = new Response();
+                                            }
 
                                             if (res.Success)
                                             {
@@ -282,11 +292,6 @@ namespace Vellevio.Dalmetia
                 {
                     WorkerStatus += "\n - Run Done (2)";
                 }
-                    
-                // Not reached if an exception escapes above, so Running can stay true after a
-                // failed run.
-                Running = false;
-
             }
             catch (Exception exp)
             {
@@ -294,6 +299,7 @@ namespace Vellevio.Dalmetia
             }
             finally
             {
+                Running = false;
                 // Logs the whole status trail once per run, whether or not it failed.
                 EventLogger.Information("VellevioBackgroundWorker: Run status : " + WorkerStatus);
             }

@@ -264,9 +264,9 @@ namespace Vellevio.Dalmetia {
                         // may prompt the user.
                         await AddinModule.CurrentInstance.LoginToBackend(null);
                     }
-                    // The logged-in flag follows only the token login result, even when the
-                    // interactive login above succeeded.
-                    AddinModule.CurrentInstance.User.LoggedInToBackend = response.Success;
+                    // The logged-in flag follows the token login, or else the interactive login
+                    // above.
+                    AddinModule.CurrentInstance.User.LoggedInToBackend = response.Success || AddinModule.CurrentInstance.User.LoggedInToBackend;
                 }
             }
             catch (Exception ex)
@@ -304,12 +304,18 @@ namespace Vellevio.Dalmetia {
                     response.StatusCode = result.StatusCode;
                     return response;
                 }
-                else
+                else if (result.StatusCode == HttpStatusCode.Unauthorized || result.StatusCode == (HttpStatusCode)488)
                 {
                     MessageBox.Show(Properties.Resources.InvalidCredentialsPleaseLogin, "Vellevio", MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1, MessageBoxOptions.DefaultDesktopOnly);
                     // Passing true keeps the stored email (data1) and removes the password, tokens
                     // and the send-all setting.
                     ClearRegistry(true);
+                    EventLogger.Error("VellevioUser: Error in ApiLogin - ExecuteTaskAsync(), API reply: " + result.Content);
+                }
+                else
+                {
+                    // Any other failure, such as a server error or no reply, keeps the stored login.
+                    MessageBox.Show(Properties.Resources.ErrorUserLogin + " [API 1]", "Vellevio");
                     EventLogger.Error("VellevioUser: Error in ApiLogin - ExecuteTaskAsync(), API reply: " + result.Content);
                 }
             }
@@ -750,16 +756,15 @@ namespace Vellevio.Dalmetia {
                         }
 
                         // The mail is rebuilt first and the original is moved to the deleted-items
-                        // folder afterwards, and that move also happens when CreateVellevioMail
-                        // returns false.
-                        CreateVellevioMail(AddinModule.CurrentInstance.OutlookApp, message_token, encryption_key, sender, sender_name, recipients.ToArray(), subject, attachments.ToArray(), recieved);
+                        // folder afterwards, only when CreateVellevioMail succeeded.
+                        bool created = CreateVellevioMail(AddinModule.CurrentInstance.OutlookApp, message_token, encryption_key, sender, sender_name, recipients.ToArray(), subject, attachments.ToArray(), recieved);
 
                         MailItem mailItem = null;
                         try
                         {
                             mailItem = AddinModule.CurrentInstance.OutlookApp.Session.GetItemFromID(entryID) as MailItem;
 
-                            if (mailItem != null)
+                            if (mailItem != null && created)
                             {
                                 mailItem.Move(mailItem.GetInspector.Application.Session.GetFolderFromID(AddinModule.CurrentInstance.folderDeletedID));
                             }
@@ -800,14 +805,13 @@ namespace Vellevio.Dalmetia {
         }
 
         /// <summary>
-        /// image_name goes into the pattern unescaped, so regex characters in a file name change
-        /// what matches. The match must end right at the name and its closing quote; "$1cid:$2"
-        /// then puts "cid:" in front of the name, for example src="logo.png" becomes
-        /// src="cid:logo.png".
+        /// image_name is matched literally. The match must end right at the name and its closing
+        /// quote; "$1cid:$2" then puts "cid:" in front of the name, for example src="logo.png"
+        /// becomes src="cid:logo.png".
         /// </summary>
         private String ReviveCID(String html, String image_name)
         {
-            Regex regex = new Regex("(<img .*src=\")(" + image_name + "\")", RegexOptions.IgnoreCase | RegexOptions.Multiline);
+            Regex regex = new Regex("(<img .*src=\")(" + Regex.Escape(image_name) + "\")", RegexOptions.IgnoreCase | RegexOptions.Multiline);
             html = regex.Replace(html, @"$1cid:$2");
 
             return html;
@@ -823,8 +827,8 @@ namespace Vellevio.Dalmetia {
                 String html = "";
 
                 // Every attachment, including the body, is downloaded to its own temp file. The
-                // first failed download ends the method with false, before any mail is created and
-                // without deleting the temp files made so far.
+                // first failed download ends the method with false, before any mail is created; the
+                // finally deletes the temp files made so far.
                 for (int i = 0; i < attachments.Length; i++)
                 {
                     WebClient webClient = new WebClient();
@@ -919,8 +923,17 @@ namespace Vellevio.Dalmetia {
                 rdoMail.ReceivedTime = recieved;
                 rdoMail.UnRead = true;
 
-                // The temp files are deleted before Save, once their content has been added to the
-                // item; a failed delete is ignored.
+                rdoMail.Save();
+                return true;
+            }
+            catch (Exception e)
+            {
+                EventLogger.Error("VellevioUser: Exception in createVellevioMail=" + e.Message);
+            }
+            finally
+            {
+                // The temp files are deleted on every path, once their content has been added to
+                // the item; a failed delete, or one not made yet, is ignored.
                 for (int i = 0; i < attachments.Length; i++)
                 {
                     try
@@ -929,13 +942,6 @@ namespace Vellevio.Dalmetia {
                     }
                     catch { };
                 }
-
-                rdoMail.Save();
-                return true;
-            }
-            catch (Exception e)
-            {
-                EventLogger.Error("VellevioUser: Exception in createVellevioMail=" + e.Message);
             }
             return false;
         }
@@ -1109,7 +1115,9 @@ namespace Vellevio.Dalmetia {
                         {
                             this.URL = tmp_url;
                         }
-                    }                    
+                    }
+
+                    rkey.Close();
                 }
             }
             catch (Exception e) { EventLogger.Error("VellevioUser: Error in LoadFromRegistry. Exp: " + e.Message) ; }
