@@ -1,5 +1,6 @@
-// The branches and error paths of jobs 7 and 8 beside the plain ones: S/MIME mails, a send while signed out,
-// the inline response, a failed upload; each driven as a user does through the add-in joined to the Outlook stand-in.
+// The branches and error paths of sending encrypted and of the background upload beside the plain ones: S/MIME
+// mails, a send while signed out, the inline response, a failed upload; each driven as a user does through the add-in
+// joined to the Outlook stand-in.
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;

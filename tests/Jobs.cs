@@ -1,4 +1,4 @@
-// One test per job of the plan ("The jobs"), each driven as a user does through the add-in joined to the Outlook stand-in.
+// One test per job the add-in does, each driven as a user does through the add-in joined to the Outlook stand-in.
 using System;
 using System.IO;
 using System.Linq;
@@ -14,7 +14,7 @@ namespace Vellevio.Tests
     public class Jobs
     {
         [Fact]
-        public void J01_StartUp_MarksTheTabAndAsksToSignInForQueuedMail()
+        public void StartUp_MarksTheTabAndAsksToSignInForQueuedMail()
         {
             using (var o = new Outlook(localhost: true, before: LeaveQueuedMail))
             {
@@ -28,7 +28,7 @@ namespace Vellevio.Tests
         }
 
         [Fact]
-        public void J02_SignIn_StoresEncryptedTokensAndShowsSignOut()
+        public void SignIn_StoresEncryptedTokensAndShowsSignOut()
         {
             using (var o = new Outlook())
             {
@@ -61,7 +61,7 @@ namespace Vellevio.Tests
         }
 
         [Fact]
-        public void J03_SignOut_ClearsTheStoredLoginAndTheRibbon()
+        public void SignOut_ClearsTheStoredLoginAndTheRibbon()
         {
             using (var o = new Outlook())
             {
@@ -79,7 +79,7 @@ namespace Vellevio.Tests
         }
 
         [Fact]
-        public void J04_HidePanes_SavesTheChoiceAndHidesEveryRegion()
+        public void HidePanes_SavesTheChoiceAndHidesEveryRegion()
         {
             using (var o = new Outlook())
             {
@@ -100,7 +100,7 @@ namespace Vellevio.Tests
         }
 
         [Fact]
-        public void J05_SendAllEncrypted_SavesTheChoiceAndNewMailsStartEncrypted()
+        public void SendAllEncrypted_SavesTheChoiceAndNewMailsStartEncrypted()
         {
             using (var o = new Outlook())
             {
@@ -115,7 +115,7 @@ namespace Vellevio.Tests
         }
 
         [Fact]
-        public void J06_ComposeRegion_WarnsOfRecipientsThatCantReceiveAndSendsWhenIgnored()
+        public void ComposeRegion_WarnsOfRecipientsThatCantReceiveAndSendsWhenIgnored()
         {
             using (var o = new Outlook())
             {
@@ -144,7 +144,7 @@ namespace Vellevio.Tests
         }
 
         [Fact]
-        public void J07_SendEncrypted_QueuesTheMailInTheVellevioOutbox()
+        public void SendEncrypted_QueuesTheMailInTheVellevioOutbox()
         {
             using (var o = new Outlook())
             {
@@ -166,7 +166,7 @@ namespace Vellevio.Tests
         }
 
         [Fact]
-        public void J08_BackgroundUpload_SendsQueuedMailAndFilesItInSentItems()
+        public void BackgroundUpload_SendsQueuedMailAndFilesItInSentItems()
         {
             using (var o = new Outlook())
             {
@@ -214,7 +214,7 @@ namespace Vellevio.Tests
         }
 
         [Fact]
-        public void J09_ReceiveEncrypted_RebuildsTheMailInTheInbox()
+        public void ReceiveEncrypted_RebuildsTheMailInTheInbox()
         {
             using (var o = new Outlook(Bob))
             {
@@ -256,7 +256,7 @@ namespace Vellevio.Tests
         }
 
         [Fact]
-        public void J10_Status_ShowsTheDeliveryEventsOfAnEncryptedSentMail()
+        public void Status_ShowsTheDeliveryEventsOfAnEncryptedSentMail()
         {
             using (var o = new Outlook())
             {
@@ -286,7 +286,7 @@ namespace Vellevio.Tests
         }
 
         [Fact]
-        public void J11_KeepAlive_RenewsANearlyExpiredSessionAtStartUp()
+        public void KeepAlive_RenewsANearlyExpiredSessionAtStartUp()
         {
             using (var o = new Outlook(jwtLifetime: 30))
             {
@@ -303,7 +303,7 @@ namespace Vellevio.Tests
         }
 
         [Fact]
-        public void J12_Support_OpensAMailWithTheDiagnostics()
+        public void Support_OpensAMailWithTheDiagnostics()
         {
             using (var o = new Outlook())
             {
@@ -318,7 +318,7 @@ namespace Vellevio.Tests
         }
 
         [Fact]
-        public void J13_UpdateCheck_HidesTheButtonWhereTheUserCantUpdate()
+        public void UpdateCheck_HidesTheButtonWhereTheUserCantUpdate()
         {
             using (var o = new Outlook())
             {
@@ -332,7 +332,7 @@ namespace Vellevio.Tests
         }
 
         [Fact]
-        public void J14_Help_OpensTheHelpAddress()
+        public void Help_OpensTheHelpAddress()
         {
             // Mono starts a URL it has no handler for as a path: an executable "https:/help.securemail.example" in the
             // current folder stands in for the browser.
@@ -355,7 +355,7 @@ namespace Vellevio.Tests
         }
 
         [Fact]
-        public void J15_About_ShowsTheUserAndTheVersion()
+        public void About_ShowsTheUserAndTheVersion()
         {
             using (var o = new Outlook())
             {
@@ -371,7 +371,7 @@ namespace Vellevio.Tests
         }
 
         [Fact]
-        public void J16_OptionsPage_SavesTheGlobalSetting()
+        public void OptionsPage_SavesTheGlobalSetting()
         {
             object Machine(object value = null)
             {
@@ -410,7 +410,7 @@ namespace Vellevio.Tests
         }
 
         [Fact]
-        public void J17_Quit_WarnsOfUnsentMailAndStopsTheTimer()
+        public void Quit_WarnsOfUnsentMailAndStopsTheTimer()
         {
             using (var o = new Outlook())
             {
