@@ -442,11 +442,11 @@ namespace Vellevio.Dalmetia
         /// </summary>
         /// <param name="mailItem"></param>
         /// <param name="mail"></param>
-        public static async Task<ResponseInboundCreate> ApiInboundCreate<ResponseInboundCreate>(this Outlook.MailItem mailItem, Mail mail) where ResponseInboundCreate : new()
+        public static async Task<TResponse> ApiInboundCreate<TResponse>(this Outlook.MailItem mailItem, Mail mail) where TResponse : new()
         {
             if (mailItem == null)
             {
-                return new ResponseInboundCreate();
+                return new TResponse();
             }
             // The session is refreshed before every API call so the JWT sent in x-token is
             // current.
@@ -485,10 +485,10 @@ namespace Vellevio.Dalmetia
 
             try
             {
-                IRestResponse<ResponseInboundCreate> response = await client.ExecuteAsync<ResponseInboundCreate>(request);
+                IRestResponse<TResponse> response = await client.ExecuteAsync<TResponse>(request);
                 try
                 {
-                    ResponseInboundCreate parserTokenResponse = JsonConvert.DeserializeObject<ResponseInboundCreate>(response.Content);
+                    TResponse parserTokenResponse = JsonConvert.DeserializeObject<TResponse>(response.Content);
                     if (!response.IsSuccessful)
                     {
                         MessageBox.Show(Vellevio.Properties.Resources.ErrorInboundCreate + " [API 1]", "Vellevio");
@@ -525,10 +525,10 @@ namespace Vellevio.Dalmetia
                 EventLogger.Error("ExtendedMailItem: Error in ApiInboundCreate=" + e.StackTrace);
             }
 
-            return new ResponseInboundCreate();
+            return new TResponse();
         }
 
-        public static async Task<ResponseInboundAttachmentCreate> ApiInboundAttachmentCreate<ResponseInboundAttachmentCreate>(int newMailId, string attachment, bool body, string cid = null) where ResponseInboundAttachmentCreate : new()
+        public static async Task<TResponse> ApiInboundAttachmentCreate<TResponse>(int newMailId, string attachment, bool body, string cid = null) where TResponse : new()
         {
             await AddinModule.CurrentInstance.User.KeepSessionAlive();
 
@@ -552,8 +552,8 @@ namespace Vellevio.Dalmetia
 
             try
             {
-                IRestResponse<ResponseInboundAttachmentCreate> response = await client.ExecuteAsync<ResponseInboundAttachmentCreate>(request);
-                ResponseInboundAttachmentCreate parserTokenResponse = JsonConvert.DeserializeObject<ResponseInboundAttachmentCreate>(response.Content);
+                IRestResponse<TResponse> response = await client.ExecuteAsync<TResponse>(request);
+                TResponse parserTokenResponse = JsonConvert.DeserializeObject<TResponse>(response.Content);
                 if (!response.IsSuccessful)
                 {
                     MessageBox.Show(Vellevio.Properties.Resources.ErrorInboundCreate + " [API 4]", "Vellevio");
@@ -575,10 +575,10 @@ namespace Vellevio.Dalmetia
                 catch { ; };
                 EventLogger.Error("ExtendedMailItem: Error in ApiInboundAttachmentCreate=" + e.StackTrace);
             }
-            return new ResponseInboundAttachmentCreate();
+            return new TResponse();
         }
 
-        public static async Task<Response> ApiInboundSend<Response>(int newMailId, string queues = null) where Response : new()
+        public static async Task<TResponse> ApiInboundSend<TResponse>(int newMailId, string queues = null) where TResponse : new()
         {
             await AddinModule.CurrentInstance.User.KeepSessionAlive();
 
@@ -592,9 +592,9 @@ namespace Vellevio.Dalmetia
 
             try // Write mail send request to API
             {
-                IRestResponse<Response> response = await client.ExecuteAsync<Response>(request);
-                Response parserTokenResponse = JsonConvert.DeserializeObject<Response>(response.Content);
-                // Unlike the other two calls, a failed send returns a default Response instead of
+                IRestResponse<TResponse> response = await client.ExecuteAsync<TResponse>(request);
+                TResponse parserTokenResponse = JsonConvert.DeserializeObject<TResponse>(response.Content);
+                // Unlike the other two calls, a failed send returns a default response instead of
                 // the parsed body.
                 if (!response.IsSuccessful)
                 {
@@ -624,7 +624,7 @@ namespace Vellevio.Dalmetia
                 catch { ; };
                 EventLogger.Error("ExtendedMailItem: Error in ApiInboundSend=" + e.StackTrace);
             }
-            return new Response();
+            return new TResponse();
         }
 
         public static List<VellevioMailRecipient> GetRecipientsAsList(this Outlook.MailItem mailItem)
