@@ -195,7 +195,7 @@ namespace Vellevio
                 {
                     try
                     {
-                        MAPIOBJECT = ((_NameSpace)OutlookApp.Session).MAPIOBJECT;
+                        MAPIOBJECT = OutlookApp.Session.MAPIOBJECT;
                         rdoSession.MAPIOBJECT = MAPIOBJECT;
                     }
                     catch (Exception e1)
@@ -227,7 +227,7 @@ namespace Vellevio
         /// <returns></returns>
         public _Explorer ActiveExplorer()
         {
-            return (_Explorer)OutlookApp.Application.ActiveExplorer();
+            return OutlookApp.Application.ActiveExplorer();
         }
 
         private void AdxOlFormsManager1_OnInitialize()
@@ -845,7 +845,7 @@ namespace Vellevio
                             {
                                 debugMsg += "\n - mailItem isn't encrypted nor signed";
 
-                                var inspector = (Inspector)itm.GetInspector;
+                                var inspector = itm.GetInspector;
                                 if (inspector != null)
                                 {
                                     debugMsg += "\n - mailItem got Inspector";
@@ -1162,11 +1162,11 @@ namespace Vellevio
 
                         // Success is whatever the login form left in LoggedInToBackend, even when
                         // the dialog returned OK.
-                        return new Response(User.LoggedInToBackend, (int)0, "The user logged into the backend servers");
+                        return new Response(User.LoggedInToBackend, 0, "The user logged into the backend servers");
                     }
                     else
                     {
-                        return new Response(false, (int)1, "Could not login");
+                        return new Response(false, 1, "Could not login");
                     }
                 }
                 else
@@ -1174,7 +1174,7 @@ namespace Vellevio
                     // Maybe not needed to retrieve the details each time..
                     await User.KeepSessionAlive();
 
-                    Response response = new Response(User.LoggedInToBackend, (int)0, "");
+                    Response response = new Response(User.LoggedInToBackend, 0, "");
 
                     if (response.Success)
                     {
@@ -1199,7 +1199,7 @@ namespace Vellevio
                 Log("LoginToBackend Exp: " + ex.Message);
             }
 
-            return new Response(false, (int)1, "Could not login");
+            return new Response(false, 1, "Could not login");
         }
 
         private void AdxRibbonSendAllMailsEncryptedCheckBox_OnClick(object sender, IRibbonControl control, bool pressed)

@@ -505,7 +505,7 @@ namespace Vellevio
                         // without going through the catch.
                         if (val is bool)
                         {
-                            return ((bool)val) ? true : false;
+                            return (bool)val;
                         }
                     }
                 }

@@ -219,9 +219,8 @@ namespace Vellevio {
 				AddinModule.CurrentInstance.User.SaveToRegistry();
 				var result = await AddinModule.CurrentInstance.User.ApiLogin();
 				if(result.Success) {
-					// The challenge is kept for the passcode step. The cast assumes a successful
-					// response is a ResponseLogin.
-					Challenge = (result as ResponseLogin).Challenge;
+					// The challenge is kept for the passcode step.
+					Challenge = result.Challenge;
 				}
 				return result;
 			}
