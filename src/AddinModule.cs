@@ -1318,10 +1318,7 @@ namespace Vellevio
                         composeForm.ShowEncryptedInfo(mailItem as MailItem);
                     }
 
-                    if (mailItem != null)
-                    {
-                        if (Marshal.IsComObject(mailItem)) Marshal.ReleaseComObject(mailItem);
-                    }
+                    if (Marshal.IsComObject(mailItem)) Marshal.ReleaseComObject(mailItem);
                 }
             }
             catch (Exception ex)
@@ -1438,10 +1435,7 @@ namespace Vellevio
                         composeForm.ActivateInspector(newMailItem);
                     }
 
-                    if (newMailItem != null)
-                    {
-                        if (Marshal.IsComObject(newMailItem)) Marshal.ReleaseComObject(newMailItem);
-                    }
+                    if (Marshal.IsComObject(newMailItem)) Marshal.ReleaseComObject(newMailItem);
                 }
             }
             catch (Exception ex)
@@ -1470,46 +1464,36 @@ namespace Vellevio
 
             try
             {
-                if (explorer is Explorer)
+                if (explorer is Explorer explorerTmp)
                 {
-                    Explorer explorerTmp = explorer as Explorer;
-                    if (explorerTmp != null)
+                    Selection sel = null;
+                    try
                     {
-                        Selection sel = null;
-                        try
+                        sel = explorerTmp.Selection;
+                    }
+                    catch { };
+                    if (sel != null)
+                    {
+                        // Only a single selected mail is converted and shown. Multiple
+                        // selections are ignored.
+                        if (sel.Count == 1)
                         {
-                            sel = explorerTmp.Selection;
-                        }
-                        catch { };
-                        if (sel != null)
-                        {
-                            // Only a single selected mail is converted and shown. Multiple
-                            // selections are ignored.
-                            if (sel.Count == 1)
+                            var selectedMailItem = sel[1] as MailItem;
+                            if (selectedMailItem != null)
                             {
-                                var selectedItem = sel[1]; 
+                                ConvertVellevioMail(selectedMailItem);
+
+                                VellevioComposeForm composeForm = adxOlFormsCollectionItem1.GetForm(explorer) as VellevioComposeForm;
+                                if (composeForm != null)
                                 {
-                                    var selectedMailItem = selectedItem as MailItem;
-                                    if (selectedMailItem != null)
-                                    {
-                                        ConvertVellevioMail(selectedMailItem);
-
-                                        VellevioComposeForm composeForm = adxOlFormsCollectionItem1.GetForm(explorer) as VellevioComposeForm;
-                                        if (composeForm != null)
-                                        {
-                                            composeForm.NewMailSelected(selectedMailItem);
-                                        }
-
-                                        if (selectedMailItem != null)
-                                        {
-                                            if (Marshal.IsComObject(selectedMailItem)) Marshal.ReleaseComObject(selectedMailItem);
-                                        }
-                                    }
+                                    composeForm.NewMailSelected(selectedMailItem);
                                 }
-                            }
 
-                            if (Marshal.IsComObject(sel)) Marshal.ReleaseComObject(sel);
+                                if (Marshal.IsComObject(selectedMailItem)) Marshal.ReleaseComObject(selectedMailItem);
+                            }
                         }
+
+                        if (Marshal.IsComObject(sel)) Marshal.ReleaseComObject(sel);
                     }
                 }
             }

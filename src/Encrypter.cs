@@ -118,7 +118,6 @@ namespace Vellevio {
 				throw new ArgumentException("The encrypted text must have valid value.", nameof(encryptedText));
 			}
 			var encryptedBytes = Convert.FromBase64String(encryptedText);
-			var encryptedActual = new Byte[encryptedBytes.Length];
 			var sHA256CryptoServiceProvider = new SHA256CryptoServiceProvider();
 			var keyBytes = new byte[24];
 			Buffer.BlockCopy(sHA256CryptoServiceProvider.ComputeHash(Encoding.UTF8.GetBytes(key)), 0, keyBytes, 0, 24);
@@ -131,7 +130,7 @@ namespace Vellevio {
 				var IV = new Byte[aes.IV.Length];
 				// The ciphertext length is the total minus the IV. Input shorter than 16 bytes
 				// gives a negative length and throws.
-				var txt = new Byte[encryptedActual.Length - IV.Length];
+				var txt = new Byte[encryptedBytes.Length - IV.Length];
 				Array.ConstrainedCopy(encryptedBytes, 0, IV, 0, IV.Length);
 				Array.ConstrainedCopy(encryptedBytes, IV.Length, txt, 0, txt.Length);
 				// The IV comes from the first block, matching the layout Encrypt writes.

@@ -116,7 +116,6 @@ namespace Vellevio
             // item is reported as not encrypted.
             try
             {
-                var flags = 0;
                 int encrypted = 1;
 
                 PropertyAccessor pAccessor = null;
@@ -133,12 +132,10 @@ namespace Vellevio
 
                 // The cast to int throws if the property holds another type. The outer catch then
                 // returns false.
-                flags = (int)pAccessor.GetProperty(PR_SECURITY_FLAGS);
+                int flags = (int)pAccessor.GetProperty(PR_SECURITY_FLAGS);
                 // Example: flags 3 has both bits set, so it gives true here and true for signing.
                 // Flags 2 gives false here.
-                bool encryptMailItem = ((flags & encrypted) == encrypted);
-
-                return encryptMailItem;
+                return (flags & encrypted) == encrypted;
             }
             catch
             {
@@ -153,7 +150,6 @@ namespace Vellevio
         {
             try
             {
-                var flags = 0;
                 int signed = 2;
 
                 PropertyAccessor pAccessor = null;
@@ -167,10 +163,8 @@ namespace Vellevio
                     return false;
                 }
 
-                flags = (int)pAccessor.GetProperty(PR_SECURITY_FLAGS);
-                bool signedMailItem = ((flags & signed) == signed);
-
-                return signedMailItem;
+                int flags = (int)pAccessor.GetProperty(PR_SECURITY_FLAGS);
+                return (flags & signed) == signed;
             }
             catch
             {
@@ -186,17 +180,14 @@ namespace Vellevio
         {
             try
             {
-                var flags = 0;
                 // Only bit 8 of the property is tested. Example: flags 9 gives true, flags 1 gives
                 // false.
                 int isComposeMode = 8;
 
                 PropertyAccessor pAccessor = mailItem.PropertyAccessor;
                 // Read by full MAPI tag. Any failure, including a missing property, yields false.
-                flags = (int)pAccessor.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x0E070003");
-                bool bIsComposeMode = ((flags & isComposeMode) == isComposeMode);
-
-                return bIsComposeMode;
+                int flags = (int)pAccessor.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x0E070003");
+                return (flags & isComposeMode) == isComposeMode;
             }
             catch
             {

@@ -175,8 +175,7 @@ namespace Vellevio
                     SetText(colorOk, text);
 
                     // Release possible pending references
-                    if (myMail != null)
-                        if (System.Runtime.InteropServices.Marshal.IsComObject(myMail)) System.Runtime.InteropServices.Marshal.ReleaseComObject(myMail);
+                    if (System.Runtime.InteropServices.Marshal.IsComObject(myMail)) System.Runtime.InteropServices.Marshal.ReleaseComObject(myMail);
                 }
                 else
                 {

@@ -68,7 +68,6 @@ namespace Vellevio.Dalmetia
                             var tmpFile = tmpPath + "\\" + att.FileName;
                             att.SaveAsFile(tmpFile);
 
-                            attachmentResponse = new ResponseInboundAttachmentCreate();
                             uploadAttempts = 0;
                             do
                             {
@@ -96,7 +95,7 @@ namespace Vellevio.Dalmetia
                         var tmpFile = tmpPath+"\\body.html";
                         System.IO.File.WriteAllText(tmpFile, mailItem.HTMLBody);
 
-                        ResponseInboundAttachmentCreate attachmentResponseBody = new ResponseInboundAttachmentCreate();
+                        ResponseInboundAttachmentCreate attachmentResponseBody;
                         uploadAttempts = 0;
                         do
                         {
@@ -273,20 +272,18 @@ namespace Vellevio.Dalmetia
 
                         return false;
                     }
-                    if (mailItem != null)
-                    {
-                        sDebug += "MoveMailToSent :: mailItem route\n";
 
-                        mailItem.UnRead = false;
-                        MailProperty.SetUserProperty(mailItem, MailPropertyType.Queued, false);
-                        MailProperty.SetUserProperty(mailItem, MailPropertyType.Sent, true);
-                        // This fallback goes through the item's inspector to reach the session, so
-                        // it needs an inspector to be available for the mail.
-                        mailItem.Move(mailItem.GetInspector.Application.Session.GetFolderFromID(AddinModule.CurrentInstance.folderSentID));
-                        sDebug += "MoveMailToSent :: mailItem moved\n";
+                    sDebug += "MoveMailToSent :: mailItem route\n";
 
-                        return true;
-                    }
+                    mailItem.UnRead = false;
+                    MailProperty.SetUserProperty(mailItem, MailPropertyType.Queued, false);
+                    MailProperty.SetUserProperty(mailItem, MailPropertyType.Sent, true);
+                    // This fallback goes through the item's inspector to reach the session, so
+                    // it needs an inspector to be available for the mail.
+                    mailItem.Move(mailItem.GetInspector.Application.Session.GetFolderFromID(AddinModule.CurrentInstance.folderSentID));
+                    sDebug += "MoveMailToSent :: mailItem moved\n";
+
+                    return true;
                 }
                 catch (Exception e)
                 {

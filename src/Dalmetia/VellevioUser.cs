@@ -194,8 +194,7 @@ namespace Vellevio.Dalmetia {
                                 var resp = await ApiJwtRefresh();
                                 if (resp.Success)
                                 {
-                                    var handler2 = new JwtSecurityTokenHandler();
-                                    var payload = handler2.ReadJwtToken(resp.Token).Payload;
+                                    var payload = handler.ReadJwtToken(resp.Token).Payload;
                                     // The JWT is read without signature validation; only its
                                     // "user" claim is used to pick up the long-lived token that
                                     // the registry stores as data3.
