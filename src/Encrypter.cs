@@ -72,7 +72,7 @@ namespace Vellevio {
 			var keyBytes = new byte[24];
 			// The AES key is the first 24 bytes of the SHA-256 of the key string, which makes a
 			// 192-bit key. Decrypt must derive it the same way.
-			Buffer.BlockCopy(sha256CryptoServiceProvider.ComputeHash(Encoding.UTF8.GetBytes(key)), 0, keyBytes, 0, 24);
+			Buffer.BlockCopy(sha256CryptoServiceProvider.ComputeHash(Encoding.UTF8.GetBytes(key)), 0, keyBytes, 0, keyBytes.Length);
 			sha256CryptoServiceProvider.Dispose();
 			using(var aes = Aes.Create()) {
 				if(aes == null) {
@@ -120,7 +120,7 @@ namespace Vellevio {
 			var encryptedBytes = Convert.FromBase64String(encryptedText);
 			var sHA256CryptoServiceProvider = new SHA256CryptoServiceProvider();
 			var keyBytes = new byte[24];
-			Buffer.BlockCopy(sHA256CryptoServiceProvider.ComputeHash(Encoding.UTF8.GetBytes(key)), 0, keyBytes, 0, 24);
+			Buffer.BlockCopy(sHA256CryptoServiceProvider.ComputeHash(Encoding.UTF8.GetBytes(key)), 0, keyBytes, 0, keyBytes.Length);
 			sHA256CryptoServiceProvider.Dispose();
 			using(var aes = Aes.Create()) {
 				if(aes == null) {

@@ -854,10 +854,10 @@ namespace Vellevio.Dalmetia {
 
                 Redemption.RDOSession rdoSession = Redemption.RedemptionLoader.new_RDOSession();
                 rdoSession.MAPIOBJECT = app.Session.MAPIOBJECT;
-                // Add(0) creates the item directly in the inbox folder through Redemption, so
+                // The mail item is created directly in the inbox folder through Redemption, so
                 // properties such as Sender, Sent and ReceivedTime can be set as if the mail had
                 // been received.
-                Redemption.RDOMail rdoMail = rdoSession.GetFolderFromID(AddinModule.CurrentInstance.folderInboxID).Items.Add(0);
+                Redemption.RDOMail rdoMail = rdoSession.GetFolderFromID(AddinModule.CurrentInstance.folderInboxID).Items.Add(OlItemType.olMailItem);
                 // This marks the item as a rebuilt encrypted mail.
                 MailProperty.SetUserProperty(rdoMail, MailPropertyType.EncryptedMail, true);
 
