@@ -253,7 +253,7 @@ namespace Vellevio
                 }
                 else
                 {
-                    API_URL = hostname;
+                    API_URL = defaultApiUrl;
                 }
 
                 DevMode = API_URL.ToLower().Contains("://dev") || API_URL.ToLower().Contains("://localhost");
@@ -609,7 +609,7 @@ namespace Vellevio
             {
                 if (User.LoggedInToBackend)
                 {
-                    adxRibbonSendAllMailsEncrytpedCheckBox.Pressed = User.SendAllMailsEncrypted;
+                    adxRibbonSendAllMailsEncryptedCheckBox.Pressed = User.SendAllMailsEncrypted;
 
                     backgroundWorker = new VellevioBackgroundWorker(this, OutlookApp.Application);
                 }
@@ -720,9 +720,9 @@ namespace Vellevio
 
                     var assembly = typeof(AddinModule).Assembly;
                     var assemblies = assembly.GetReferencedAssemblies();
-                    foreach (var ass in assemblies)
+                    foreach (var assemblyName in assemblies)
                     {
-                        sb.AppendLine(" - Dll: " + ass.Name + " (" + ass.Version?.ToString() + ")");
+                        sb.AppendLine(" - Dll: " + assemblyName.Name + " (" + assemblyName.Version?.ToString() + ")");
                     }
 
                     bool redemptionLive = IsRegistered("{29AB7A12-B531-450E-8F7A-EA94C2F3C05F}");
@@ -1082,7 +1082,7 @@ namespace Vellevio
                 User.SaveToRegistry();
 
                 adxRibbonLoginCheckBox.Pressed = false;
-                adxRibbonSendAllMailsEncrytpedCheckBox.Pressed = false;
+                adxRibbonSendAllMailsEncryptedCheckBox.Pressed = false;
 
                 if (backgroundWorker != null && backgroundWorker.Worker != null)
                 {
@@ -1204,7 +1204,7 @@ namespace Vellevio
 
         private void AdxRibbonSendAllMailsEncryptedCheckBox_OnClick(object sender, IRibbonControl control, bool pressed)
         {
-            User.SendAllMailsEncrypted = adxRibbonSendAllMailsEncrytpedCheckBox.Pressed;
+            User.SendAllMailsEncrypted = adxRibbonSendAllMailsEncryptedCheckBox.Pressed;
             User.SaveToRegistry();
         }
 
@@ -1538,7 +1538,7 @@ namespace Vellevio
             User = new VellevioUser() { LoggedInToBackend = false, SendAllMailsEncrypted = false };
             User.SaveToRegistry();
 
-            adxRibbonSendAllMailsEncrytpedCheckBox.Pressed = false;
+            adxRibbonSendAllMailsEncryptedCheckBox.Pressed = false;
 
             if (backgroundWorker != null && backgroundWorker.Worker != null)
             {
@@ -1571,7 +1571,7 @@ namespace Vellevio
             CurrentlyInSent = newFolder != null && newFolder.EntryID == folderSentID;
         }
 
-        private const string hostname = "https://api.securemail.example/api";
+        private const string defaultApiUrl = "https://api.securemail.example/api";
         private const string pluginVersion = "1.3.52";
         public VellevioBackgroundWorker backgroundWorker;
         Redemption.RDOSession rdoSession;
@@ -1598,7 +1598,7 @@ namespace Vellevio
         public ADXRibbonGroup adxRibbonGroup1;
         public ADXRibbonCheckBox adxRibbonHideCheckBox;
         public ADXRibbonCheckBox adxRibbonLoginCheckBox;
-        public ADXRibbonCheckBox adxRibbonSendAllMailsEncrytpedCheckBox;
+        public ADXRibbonCheckBox adxRibbonSendAllMailsEncryptedCheckBox;
         public ADXOlFormsManager adxOlFormsManager1;
         private ADXRibbonGroup adxRibbonGroup2;
         private ADXRibbonButton adxRibbonButton1;
@@ -1638,7 +1638,7 @@ namespace Vellevio
             this.adxRibbonGroup1 = new ADXRibbonGroup(this.components);
             this.adxRibbonLoginCheckBox = new ADXRibbonCheckBox(this.components);
             this.adxRibbonHideCheckBox = new ADXRibbonCheckBox(this.components);
-            this.adxRibbonSendAllMailsEncrytpedCheckBox = new ADXRibbonCheckBox(this.components);
+            this.adxRibbonSendAllMailsEncryptedCheckBox = new ADXRibbonCheckBox(this.components);
             this.adxRibbonGroup2 = new ADXRibbonGroup(this.components);
             this.adxRibbonButtonHelp = new ADXRibbonButton(this.components);
             this.adxRibbonSupportButton = new ADXRibbonButton(this.components);
@@ -1737,7 +1737,7 @@ namespace Vellevio
             resources.ApplyResources(this.adxRibbonGroup1, "adxRibbonGroup1");
             this.adxRibbonGroup1.Controls.Add(this.adxRibbonLoginCheckBox);
             this.adxRibbonGroup1.Controls.Add(this.adxRibbonHideCheckBox);
-            this.adxRibbonGroup1.Controls.Add(this.adxRibbonSendAllMailsEncrytpedCheckBox);
+            this.adxRibbonGroup1.Controls.Add(this.adxRibbonSendAllMailsEncryptedCheckBox);
             this.adxRibbonGroup1.Id = "adxRibbonGroup_15731e0451b5441f858bcce02349c786";
             this.adxRibbonGroup1.ImageTransparentColor = Color.Transparent;
             this.adxRibbonGroup1.Ribbons = ADXRibbons.msrOutlookMailCompose | ADXRibbons.msrOutlookExplorer;
@@ -1757,12 +1757,12 @@ namespace Vellevio
             this.adxRibbonHideCheckBox.Ribbons = ADXRibbons.msrOutlookMailCompose | ADXRibbons.msrOutlookExplorer;
             this.adxRibbonHideCheckBox.OnClick += new ADXRibbonOnAction_EventHandler(this.AdxRibbonHideCheckBox_OnClick);
             // 
-            // adxRibbonSendAllMailsEncrytpedCheckBox
+            // adxRibbonSendAllMailsEncryptedCheckBox
             // 
-            resources.ApplyResources(this.adxRibbonSendAllMailsEncrytpedCheckBox, "adxRibbonSendAllMailsEncrytpedCheckBox");
-            this.adxRibbonSendAllMailsEncrytpedCheckBox.Id = "adxRibbonCheckBox_2b0eaea6c06c40fa87b11ff83ae7ac1f";
-            this.adxRibbonSendAllMailsEncrytpedCheckBox.Ribbons = ADXRibbons.msrOutlookMailCompose | ADXRibbons.msrOutlookExplorer;
-            this.adxRibbonSendAllMailsEncrytpedCheckBox.OnClick += new ADXRibbonOnAction_EventHandler(this.AdxRibbonSendAllMailsEncryptedCheckBox_OnClick);
+            resources.ApplyResources(this.adxRibbonSendAllMailsEncryptedCheckBox, "adxRibbonSendAllMailsEncryptedCheckBox");
+            this.adxRibbonSendAllMailsEncryptedCheckBox.Id = "adxRibbonCheckBox_2b0eaea6c06c40fa87b11ff83ae7ac1f";
+            this.adxRibbonSendAllMailsEncryptedCheckBox.Ribbons = ADXRibbons.msrOutlookMailCompose | ADXRibbons.msrOutlookExplorer;
+            this.adxRibbonSendAllMailsEncryptedCheckBox.OnClick += new ADXRibbonOnAction_EventHandler(this.AdxRibbonSendAllMailsEncryptedCheckBox_OnClick);
             // 
             // adxRibbonGroup2
             // 

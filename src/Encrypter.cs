@@ -118,10 +118,10 @@ namespace Vellevio {
 				throw new ArgumentException("The encrypted text must have valid value.", nameof(encryptedText));
 			}
 			var encryptedBytes = Convert.FromBase64String(encryptedText);
-			var sHA256CryptoServiceProvider = new SHA256CryptoServiceProvider();
+			var sha256CryptoServiceProvider = new SHA256CryptoServiceProvider();
 			var keyBytes = new byte[24];
-			Buffer.BlockCopy(sHA256CryptoServiceProvider.ComputeHash(Encoding.UTF8.GetBytes(key)), 0, keyBytes, 0, keyBytes.Length);
-			sHA256CryptoServiceProvider.Dispose();
+			Buffer.BlockCopy(sha256CryptoServiceProvider.ComputeHash(Encoding.UTF8.GetBytes(key)), 0, keyBytes, 0, keyBytes.Length);
+			sha256CryptoServiceProvider.Dispose();
 			using(var aes = Aes.Create()) {
 				if(aes == null) {
 					throw new ArgumentException("Parameter must not be null.", nameof(aes));

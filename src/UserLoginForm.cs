@@ -70,7 +70,7 @@ namespace Vellevio {
 		/// <summary>
 		/// Helper function to do login seperately from events for credentials
 		/// </summary>
-		private async Task preformLogin() {
+		private async Task PerformLogin() {
 			// Now only disable login panel
 			passcodePanel.Visible = true;
 			// The passcode panel appears before the login request returns, so the user can type
@@ -96,7 +96,7 @@ namespace Vellevio {
 		/// <param name="e"></param>
 		private async void LoginButton_Click(object sender, EventArgs e) {
 			// we should wait here, who waits shouldn't
-			await preformLogin();
+			await PerformLogin();
 		}
 
 		/// <summary>
@@ -136,7 +136,7 @@ namespace Vellevio {
 		/// <param name="e"></param>
 		private async void PasswordTextBox_KeyUp(object sender, KeyEventArgs e) {
 			if(e.KeyCode == Keys.Return) {
-				await preformLogin();
+				await PerformLogin();
 			}
 			else if(e.KeyCode == Keys.Escape) {
 				AddinModule.CurrentInstance.User.LoggedInToBackend = false;

@@ -30,7 +30,7 @@ namespace Vellevio.Tests
             using (var o = new Outlook())
             {
                 o.SignIn(Alice, "alice-pw");
-                o.Check("adxRibbonSendAllMailsEncrytpedCheckBox", true);
+                o.Check("adxRibbonSendAllMailsEncryptedCheckBox", true);
 
                 var signed = NewMail(o.App, Bob, "Signed");
                 o.Compose(signed);
@@ -63,7 +63,7 @@ namespace Vellevio.Tests
             {
                 // A mail written encrypted while signed in, sent after signing out.
                 o.SignIn(Alice, "alice-pw");
-                o.Check("adxRibbonSendAllMailsEncrytpedCheckBox", true);
+                o.Check("adxRibbonSendAllMailsEncryptedCheckBox", true);
                 var mail = NewMail(o.App, Bob, "Later");
                 o.Compose(mail);
                 // The sign-in's and the region's API calls are let finish first: a sign-out racing them gets the login written back.
@@ -105,7 +105,7 @@ namespace Vellevio.Tests
             using (var o = new Outlook())
             {
                 o.SignIn(Alice, "alice-pw");
-                o.Check("adxRibbonSendAllMailsEncrytpedCheckBox", true);
+                o.Check("adxRibbonSendAllMailsEncryptedCheckBox", true);
                 var original = Ui.Run(() => Receive(o.App, o.Drop, Alice, ""));
                 var region = Ui.Run(() => o.Module.adxOlFormsCollectionItem1.GetForm(o.Explorer));
                 ADXRegionState State() => Ui.Run(() => region.RegionState);
@@ -136,7 +136,7 @@ namespace Vellevio.Tests
             using (var o = new Outlook())
             {
                 o.SignIn(Alice, "alice-pw");
-                o.Check("adxRibbonSendAllMailsEncrytpedCheckBox", true);
+                o.Check("adxRibbonSendAllMailsEncryptedCheckBox", true);
                 var mail = NewMail(o.App, Bob, "Budget");
                 o.Compose(mail);
                 Ui.Run(() => mail.Send());

@@ -66,12 +66,12 @@ namespace Vellevio.Tests
             using (var o = new Outlook())
             {
                 o.SignIn(Alice, "alice-pw");
-                o.Check("adxRibbonSendAllMailsEncrytpedCheckBox", true);
+                o.Check("adxRibbonSendAllMailsEncryptedCheckBox", true);
                 o.Click("adxRibbonLogoutButton");
                 Ui.Until(() => o.Module.adxRibbonLoginButton.Visible, "Sign in shown");
                 Assert.False(o.Module.adxRibbonLogoutButton.Visible);
                 Assert.False(o.Module.adxRibbonLabelUser.Visible);
-                Assert.False(o.Module.adxRibbonSendAllMailsEncrytpedCheckBox.Pressed);
+                Assert.False(o.Module.adxRibbonSendAllMailsEncryptedCheckBox.Pressed);
                 Assert.False(o.Module.User.LoggedInToBackend);
                 foreach (var n in new[] { "data1", "data2", "data3", "data4", "data5" }) Assert.Null(Reg(n));
                 Assert.Equal("False", Reg("SendAllMailsEncrypted")?.ToString());
@@ -105,7 +105,7 @@ namespace Vellevio.Tests
             using (var o = new Outlook())
             {
                 o.SignIn(Alice, "alice-pw");
-                o.Check("adxRibbonSendAllMailsEncrytpedCheckBox", true);
+                o.Check("adxRibbonSendAllMailsEncryptedCheckBox", true);
                 Assert.Equal("True", Reg("SendAllMailsEncrypted")?.ToString());
                 var mail = NewMail(o.App, Bob, "Plans");
                 var region = o.Compose(mail);
@@ -149,7 +149,7 @@ namespace Vellevio.Tests
             using (var o = new Outlook())
             {
                 o.SignIn(Alice, "alice-pw");
-                o.Check("adxRibbonSendAllMailsEncrytpedCheckBox", true);
+                o.Check("adxRibbonSendAllMailsEncryptedCheckBox", true);
                 var mail = NewMail(o.App, Bob, "Minutes");
                 o.Compose(mail);
                 Ui.Run(() => mail.Send());
@@ -171,7 +171,7 @@ namespace Vellevio.Tests
             using (var o = new Outlook())
             {
                 o.SignIn(Alice, "alice-pw");
-                o.Check("adxRibbonSendAllMailsEncrytpedCheckBox", true);
+                o.Check("adxRibbonSendAllMailsEncryptedCheckBox", true);
                 var mail = NewMail(o.App, Bob, "Figures");
                 var file = Path.Combine(o.Dir, "figures.txt");
                 File.WriteAllText(file, "1,2,3");

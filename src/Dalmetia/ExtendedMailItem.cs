@@ -329,7 +329,7 @@ namespace Vellevio.Dalmetia
 
                         // The subfolder is looked up again by name after the possible Add so it
                         // resolves whether it existed or was just created.
-                        Redemption.RDOFolder destPerOut = session.GetFolderFromID(AddinModule.CurrentInstance.folderOutboxID).Folders[AddinModule.CurrentInstance.folderNameVellevioOut];
+                        Redemption.RDOFolder vellevioOutFolder = session.GetFolderFromID(AddinModule.CurrentInstance.folderOutboxID).Folders[AddinModule.CurrentInstance.folderNameVellevioOut];
                         try
                         {
                             rdoMail.SentOn = DateTime.Now;
@@ -347,7 +347,7 @@ namespace Vellevio.Dalmetia
                             // The properties are saved before the move so they travel with the
                             // message.
                             rdoMail.Save();
-                            rdoMail.Move(destPerOut);
+                            rdoMail.Move(vellevioOutFolder);
                         }
                         catch (Exception e)
                         {
@@ -357,7 +357,7 @@ namespace Vellevio.Dalmetia
                         finally
                         {
                             if (rdoMail != null && System.Runtime.InteropServices.Marshal.IsComObject(rdoMail)) System.Runtime.InteropServices.Marshal.ReleaseComObject(rdoMail);
-                            if (destPerOut != null && System.Runtime.InteropServices.Marshal.IsComObject(destPerOut)) System.Runtime.InteropServices.Marshal.ReleaseComObject(destPerOut);
+                            if (vellevioOutFolder != null && System.Runtime.InteropServices.Marshal.IsComObject(vellevioOutFolder)) System.Runtime.InteropServices.Marshal.ReleaseComObject(vellevioOutFolder);
                             if (myFolders != null && System.Runtime.InteropServices.Marshal.IsComObject(myFolders)) System.Runtime.InteropServices.Marshal.ReleaseComObject(myFolders);
                         }
                         // An error setting properties or moving goes on to the outer catch, which

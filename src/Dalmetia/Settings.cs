@@ -4,15 +4,15 @@ namespace Vellevio.Dalmetia
 {
     internal class Settings
     {
-        private bool hideKrypteretMail;
+        private bool globalSetting;
         /// <summary>
         /// Single machine-wide flag persisted under HKLM; writing there needs administrative
         /// rights.
         /// </summary>
         public bool GlobalSetting
         {
-            get { return hideKrypteretMail; }
-            set { hideKrypteretMail = value; }
+            get { return globalSetting; }
+            set { globalSetting = value; }
         }
 
         /// <summary>

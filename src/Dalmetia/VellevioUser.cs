@@ -575,13 +575,13 @@ namespace Vellevio.Dalmetia {
                     MLog.log("DEBUG :: ApiCustomerDeliveryOptions - API Reply. Success = " + resp.Success);
                     if (resp.Success)
                     {
-                        var workRaw = resp.Delivery as JArray;
+                        var delivery = resp.Delivery as JArray;
                         // The raw delivery JSON is saved encrypted as data6, so the options are
                         // there at the next start before any API call.
                         this.DeliveryOptions = JsonConvert.SerializeObject(resp.Delivery);
                         MLog.log("DEBUG :: ApiCustomerDeliveryOptions - API Reply. JSON Reply = " + this.DeliveryOptions);
                         SaveToRegistry();
-                        this.InitDeliveryOptions(workRaw);
+                        this.InitDeliveryOptions(delivery);
                     }
                     return resp;
                 }
@@ -722,10 +722,10 @@ namespace Vellevio.Dalmetia {
                         }
                         List<Attachment> attachments = new List<Attachment>();
 
-                        var each = message["attachments"];
-                        if (each != null)
+                        var attachmentEntries = message["attachments"];
+                        if (attachmentEntries != null)
                         {
-                            foreach (var o in each)
+                            foreach (var o in attachmentEntries)
                             {
                                 Attachment attachment = new Attachment();
 
@@ -1077,8 +1077,8 @@ namespace Vellevio.Dalmetia {
                             {
                                 // A corrupt or non-array value is ignored, so the built-in
                                 // delivery defaults stay in use.
-                                var workRaw = JsonConvert.DeserializeObject(DeliveryOptions) as JArray;
-                                this.InitDeliveryOptions(workRaw);
+                                var delivery = JsonConvert.DeserializeObject(DeliveryOptions) as JArray;
+                                this.InitDeliveryOptions(delivery);
                             }
                             catch { }
                         }
