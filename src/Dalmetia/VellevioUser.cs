@@ -42,7 +42,7 @@ namespace Vellevio.Dalmetia {
             {
                 DisplayName = "";
                 Email = "";
-                Type = 1;
+                Type = (int)OlMailRecipientType.olTo;
             }
         }
 
