@@ -258,7 +258,7 @@ namespace Vellevio.Tests
         [Fact]
         public void Status_ShowsTheDeliveryEventsOfAnEncryptedSentMail()
         {
-            using (var o = new Outlook())
+            using (var o = new Outlook(jwtLifetime: 2))
             {
                 o.SignIn(Alice, "alice-pw");
                 var message = Sender.Send(o.Api, Alice, "alice-pw", Bob, "Report", "<p>Report</p>", "cert,notification");
@@ -275,6 +275,8 @@ namespace Vellevio.Tests
                 var pane = (VellevioStatusForm)Ui.Run(() => o.Module.adxOlFormsCollectionItem2.GetForm(o.Explorer));
                 Assert.True(Ui.Run(() => pane.Visible));
                 Assert.Equal(Res("SentEncryptedText") + " (Vellevio = cert,notification)", Ui.Run(() => Field<Label>(pane, "encryptMailStatusLabel").Text));
+                // The access token has lapsed: the status call renews it before it goes out.
+                Ui.Until(() => new System.IdentityModel.Tokens.Jwt.JwtSecurityTokenHandler().ReadJwtToken(o.Module.User.JwtToken).ValidTo.AddSeconds(1) < DateTime.UtcNow, "the access token lapsed");
                 Ui.Post(() => Click(Field<Button>(pane, "buttonRefresh")));
                 var info = Dialogs.Wait<StatusInfoForm>();
                 var rows = Dialogs.On(info, () => Field<DataGridView>(info, "dataGridView").Rows.Cast<DataGridViewRow>()

@@ -607,6 +607,8 @@ namespace Vellevio.Dalmetia {
 
         public async Task<ResponseStatus> ApiMailStatus(string token)
         {
+            await KeepSessionAlive();
+
             // Without a session JWT or a message token no request is made; an empty ResponseStatus
             // is returned.
             if (string.IsNullOrEmpty(this.JwtToken) || string.IsNullOrEmpty(token))
