@@ -155,13 +155,13 @@ namespace Vellevio
                     {
                         // Update servicelevel and queue link from Secure Mail HUB
                         buttonRefresh.Visible = true;
-                        // The info form loads its data before it is shown modally; the status is
-                        // read again once the dialog closes.
+                        // The info form loads its data before it is shown modally, and is shown
+                        // only when statuses were found; the status is read again afterwards.
                         if (refresh)
                         {
                             StatusInfoForm infoForm = new StatusInfoForm(user, myMail, token);
-                            await infoForm.ShowInfoAsync();
-                            infoForm.ShowDialog();
+                            if (await infoForm.ShowInfoAsync())
+                                infoForm.ShowDialog();
                             infoForm.Dispose();
                             MailProperty.GetVellevioStatus(myMail);
                         }

@@ -154,6 +154,10 @@ namespace Vellevio.Tests
         /// <summary>A click on a control, as the user's mouse gives it.</summary>
         public static void Click(Control c) => typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(c, new object[] { EventArgs.Empty });
 
+        /// <summary>Whether the window system passes the user's clicks and keys to the control's window.</summary>
+        public static bool TakesInput(Control c) => (bool)typeof(Form).Assembly.GetType("System.Windows.Forms.XplatUI")
+            .GetMethod("IsEnabled", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public).Invoke(null, new object[] { c.Handle });
+
         static readonly ResourceManager resources = new ResourceManager("Vellevio.Properties.Resources", typeof(AddinModule).Assembly);
         public static string Res(string name) => resources.GetString(name);
 

@@ -284,6 +284,15 @@ namespace Vellevio.Tests
                 Dialogs.On(info, info.Close);
                 Assert.Equal(new[] { Bob + "|" + Res("StatusDeliveredAs") + " 'notification' [ notification mail to " + Bob + " ]\n" }, rows);
                 Assert.Equal("sent", Prop(mail, "VellevioStatus"));
+
+                // A mail token the server doesn't know: the user is told, no dialog follows and the explorer's pane still takes input.
+                mail.UserProperties.Find("VellevioToken").Value = "unknown";
+                mail.Save();
+                Ui.Post(() => Click(Field<Button>(pane, "buttonRefresh")));
+                Assert.Equal(Res("MissingText"), Dialogs.MessageBox());
+                Ui.Until(() => pane.BackColor == Field<System.Drawing.Color>(pane, "colorOk") || !TakesInput(pane), "the pane settled");
+                Assert.Equal("NOT-FOUND", Prop(mail, "VellevioStatus"));
+                Assert.True(Ui.Run(() => TakesInput(pane)));
             }
         }
 
